@@ -1,0 +1,270 @@
+// Stand-in for the host game's stock monster controllers (robe, bowtie, slow walker, tumbler, beamer, runner, floater, hunter), written from the plug-in's calls.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+// stand-in only: what the stock controllers share (authority, investigate hook, attack area, facing)
+static class StockEnemy
+{
+    internal static bool Active(MonoBehaviour controller, out Enemy enemy)
+    {
+        enemy = controller.GetComponent<Enemy>();
+        return enemy && enemy.MasterClient && enemy.CurrentState is not (EnemyState.Spawn or EnemyState.Despawn or EnemyState.Stunned or EnemyState.None);
+    }
+
+    internal static void OnInvestigate(MonoBehaviour controller, System.Action<Vector3> react)
+    {
+        var investigate = controller.GetComponent<EnemyStateInvestigate>();
+        if (investigate) investigate.onInvestigateTriggered.AddListener(() => react(investigate.StandInPosition));
+    }
+
+    internal static void Attack(MonoBehaviour controller, bool on)
+    {
+        var hurt = controller.GetComponentInChildren<HurtCollider>(true);
+        if (hurt && hurt.gameObject.activeSelf != on) hurt.gameObject.SetActive(on);
+    }
+
+    internal static Quaternion Face(MonoBehaviour controller, Vector3 point, Quaternion current)
+    {
+        var direction = point - controller.transform.position;
+        direction.y = 0f;
+        return direction.sqrMagnitude > 0.01f ? Quaternion.LookRotation(direction) : current;
+    }
+}
+
+public class EnemyRobe : MonoBehaviour
+{
+    public enum State { Idle, Roam, Investigate, ChargeV3, AttackV3 }
+    public State currentState;
+    public Quaternion rotationTarget = Quaternion.identity;
+    public Vector3 stuckAttackTarget;
+    public SpringQuaternion rotationSpring = new SpringQuaternion();
+    float stateTimer;
+
+    void Awake()
+    {
+        rotationTarget = transform.rotation;
+        StockEnemy.OnInvestigate(this, point => { rotationTarget = StockEnemy.Face(this, point, rotationTarget); UpdateState(State.Investigate); });
+    }
+
+    void Update()
+    {
+        if (!StockEnemy.Active(this, out _)) return;
+        stateTimer -= Time.deltaTime;
+        if (currentState is State.ChargeV3 or State.AttackV3) rotationTarget = StockEnemy.Face(this, stuckAttackTarget, rotationTarget);
+        if (currentState == State.ChargeV3 && stateTimer <= 0f) UpdateState(State.AttackV3);
+        if (currentState == State.AttackV3) StateAttack();
+        StockEnemy.Attack(this, currentState == State.AttackV3);
+        RotationLogic();
+    }
+
+    void UpdateState(State _state) { currentState = _state; stateTimer = 1f; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void StateAttack() { if (stateTimer <= 0f) UpdateState(State.Idle); }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void RotationLogic() { transform.rotation = SemiFunc.SpringQuaternionGet(rotationSpring, rotationTarget, -1f); }
+}
+
+public class EnemyBowtie : MonoBehaviour
+{
+    public enum State { Idle, Roam, Investigate, Sighted, Anticipation, Shoot }
+    public State currentState;
+    public Quaternion horizontalRotationTarget = Quaternion.identity;
+    public Quaternion verticalRotationTarget = Quaternion.identity;
+    public SpringQuaternion horizontalRotationSpring = new SpringQuaternion();
+    public SpringQuaternion verticalRotationSpring = new SpringQuaternion();
+    public Transform verticalRotationTransform;
+    float stateTimer;
+
+    void Awake()
+    {
+        horizontalRotationTarget = transform.rotation;
+        if (!verticalRotationTransform)
+        {
+            verticalRotationTransform = new GameObject("Vertical Rotation").transform;
+            verticalRotationTransform.SetParent(transform, false);
+        }
+        StockEnemy.OnInvestigate(this, point => { horizontalRotationTarget = StockEnemy.Face(this, point, horizontalRotationTarget); UpdateState(State.Investigate); });
+    }
+
+    void Update()
+    {
+        if (!StockEnemy.Active(this, out _)) return;
+        if ((stateTimer -= Time.deltaTime) <= 0f)
+        {
+            if (currentState == State.Sighted) UpdateState(State.Anticipation);
+            else if (currentState == State.Anticipation) UpdateState(State.Shoot);
+            else if (currentState == State.Shoot) UpdateState(State.Idle);
+        }
+        StockEnemy.Attack(this, currentState == State.Shoot);
+        HorizontalRotationLogic();
+        VerticalRotationLogic();
+    }
+
+    void UpdateState(State _state) { currentState = _state; stateTimer = 1f; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void HorizontalRotationLogic() { transform.rotation = SemiFunc.SpringQuaternionGet(horizontalRotationSpring, horizontalRotationTarget); }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void VerticalRotationLogic() { verticalRotationTransform.localRotation = SemiFunc.SpringQuaternionGet(verticalRotationSpring, verticalRotationTarget); }
+}
+
+public class EnemySlowWalker : MonoBehaviour
+{
+    public enum State { Idle, Roam, Investigate, Melee }
+    public State currentState;
+    public Quaternion rotationTarget = Quaternion.identity;
+    public SpringQuaternion horizontalRotationSpring = new SpringQuaternion();
+    float stateTimer;
+
+    void Awake()
+    {
+        rotationTarget = transform.rotation;
+        StockEnemy.OnInvestigate(this, point => { rotationTarget = StockEnemy.Face(this, point, rotationTarget); UpdateState(State.Investigate); });
+    }
+
+    void Update()
+    {
+        if (!StockEnemy.Active(this, out _)) return;
+        if ((stateTimer -= Time.deltaTime) <= 0f && currentState == State.Melee) UpdateState(State.Idle);
+        StockEnemy.Attack(this, currentState == State.Melee && stateTimer < 1f);
+        RotationLogic();
+    }
+
+    void UpdateState(State _state) { currentState = _state; stateTimer = 2f; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void RotationLogic() { transform.rotation = SemiFunc.SpringQuaternionGet(horizontalRotationSpring, rotationTarget); }
+}
+
+public class EnemyTumbler : MonoBehaviour
+{
+    public enum State { Idle, Roam, Investigate, Tell, Tumble }
+    public State currentState;
+    public Quaternion mainMeshTargetRotation = Quaternion.identity;
+    public SpringQuaternion mainMeshSpring = new SpringQuaternion();
+    public bool stateImpulse;
+    public float stateTimer;
+
+    void Awake()
+    {
+        mainMeshTargetRotation = transform.rotation;
+        StockEnemy.OnInvestigate(this, point => { mainMeshTargetRotation = StockEnemy.Face(this, point, mainMeshTargetRotation); UpdateState(State.Investigate); });
+    }
+
+    void Update()
+    {
+        if (!StockEnemy.Active(this, out _)) return;
+        if (currentState == State.Tell && (stateTimer -= Time.deltaTime) <= 0f) UpdateState(State.Tumble);
+        if (currentState == State.Tumble) StateTumble();
+        StockEnemy.Attack(this, currentState == State.Tumble);
+        RotationLogic();
+    }
+
+    void UpdateState(State _state) { currentState = _state; stateTimer = 1f; stateImpulse = true; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void StateTumble()
+    {
+        if (stateImpulse)
+        {
+            stateImpulse = false;
+            stateTimer = 1f;
+            var body = GetComponent<Enemy>().Rigidbody;
+            if (body && body.rb) body.rb.AddForce((transform.forward + Vector3.up).normalized * 20f, ForceMode.Impulse);
+        }
+        if ((stateTimer -= Time.deltaTime) <= 0f) UpdateState(State.Idle);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void RotationLogic() { transform.rotation = SemiFunc.SpringQuaternionGet(mainMeshSpring, mainMeshTargetRotation); }
+}
+
+public class EnemyBeamer : MonoBehaviour
+{
+    public enum State { Idle, Roam, Investigate, Melee }
+    public State currentState;
+    public Vector3 meleeTarget;
+    public bool meleePlayer;
+    Quaternion rotationTarget = Quaternion.identity;
+    float stateTimer;
+
+    void Awake()
+    {
+        rotationTarget = transform.rotation;
+        StockEnemy.OnInvestigate(this, point => { rotationTarget = StockEnemy.Face(this, point, rotationTarget); UpdateState(State.Investigate); });
+    }
+
+    void Update()
+    {
+        if (!StockEnemy.Active(this, out _)) return;
+        if (currentState == State.Melee)
+        {
+            rotationTarget = StockEnemy.Face(this, meleeTarget, rotationTarget);
+            if ((stateTimer -= Time.deltaTime) <= 0f) UpdateState(State.Idle);
+        }
+        StockEnemy.Attack(this, currentState == State.Melee && stateTimer < 1f);
+        transform.rotation = Quaternion.RotateTowards(transform.rotation, rotationTarget, 360f * Time.deltaTime);
+    }
+
+    void UpdateState(State _state) { currentState = _state; stateTimer = 2f; }
+}
+
+public class EnemyRunner : MonoBehaviour
+{
+    public enum State { Idle, Roam, Investigate, AttackStuckPlayer }
+    public State currentState;
+    public Vector3 stuckAttackTarget;
+    Quaternion rotationTarget = Quaternion.identity;
+    float stateTimer;
+
+    void Awake()
+    {
+        rotationTarget = transform.rotation;
+        StockEnemy.OnInvestigate(this, point => { rotationTarget = StockEnemy.Face(this, point, rotationTarget); UpdateState(State.Investigate); });
+    }
+
+    void Update()
+    {
+        if (!StockEnemy.Active(this, out _)) return;
+        if (currentState == State.AttackStuckPlayer)
+        {
+            rotationTarget = StockEnemy.Face(this, stuckAttackTarget, rotationTarget);
+            if ((stateTimer -= Time.deltaTime) <= 0f) UpdateState(State.Idle);
+        }
+        StockEnemy.Attack(this, currentState == State.AttackStuckPlayer && stateTimer < 1f);
+        transform.rotation = Quaternion.RotateTowards(transform.rotation, rotationTarget, 360f * Time.deltaTime);
+    }
+
+    void UpdateState(State _state) { currentState = _state; stateTimer = 2f; }
+}
+
+public class EnemyFloater : MonoBehaviour
+{
+    public enum State { Idle, Roam, Investigate, Attack }
+    public State currentState;
+    FloaterAttackLogic attack;
+
+    void Awake()
+    {
+        attack = GetComponentInChildren<FloaterAttackLogic>(true);
+        if (attack) attack.enabled = false;
+        StockEnemy.OnInvestigate(this, _ => UpdateState(State.Investigate));
+    }
+
+    void Update()
+    {
+        if (!StockEnemy.Active(this, out _)) return;
+        if (currentState == State.Attack && (!attack || !attack.enabled)) UpdateState(State.Idle);
+    }
+
+    void UpdateState(State _state)
+    {
+        currentState = _state;
+        if (attack) attack.enabled = _state == State.Attack;
+    }
+}
+
+public class EnemyHunter : MonoBehaviour {}
