@@ -57,7 +57,7 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, Object> assets = new();
 
-        public static T Load<T>(string path) where T : Object => assets.TryGetValue(path, out var asset) && asset ? asset as T ?? (asset as GameObject)?.GetComponent<T>() : null;
+        public static T Load<T>(string path) where T : Object => assets.TryGetValue(path, out var asset) && asset ? asset as T : null;
 
         // stand-in only: what Load returns for path; a GameObject becomes a prefab asset
         public static void Register(string path, Object asset)

@@ -110,6 +110,8 @@ namespace UnityEngine
     {
         internal GameObject go;
         internal bool awoken, enabledCalled, started;
+        StandIn.Messages messages;
+        internal StandIn.Messages Messages => messages ??= StandIn.Messages.Of(GetType());
 
         public GameObject gameObject => go;
         public Transform transform => go?.transform;

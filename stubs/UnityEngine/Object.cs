@@ -49,24 +49,14 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object => StandIn.Find<T>();
 
-        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, null, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Clone(original, parent, position, rotation);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
 
-        // Copies the way Unity serializes: see DESIGN.md "The engine stand-in".
-        static T Clone<T>(T original, Transform parent, Vector3? position, Quaternion? rotation) where T : Object
+        // Copies a hierarchy the way Unity serializes it (see DESIGN.md "The engine stand-in"), then wakes it.
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
-            if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
-            var map = new Dictionary<Object, Object>();
             var sourceGo = original as GameObject ?? (original as Component)?.gameObject;
-            if (sourceGo == null)
-            {
-                var copy = (Object)Serialization.New(original.GetType());
-                Serialization.CopyFields(original, copy, map, 0);
-                copy.name = original.name + "(Clone)";
-                return (T)copy;
-            }
+            if (!sourceGo) throw new ArgumentException("The Object you want to instantiate is null.");
+            var map = new Dictionary<Object, Object>();
             var pairs = new List<(Component, Component)>();
             var root = CloneTree(sourceGo, null, map, pairs);
             root.name = sourceGo.name + "(Clone)";
@@ -78,8 +68,8 @@ namespace UnityEngine
             }
             var t = root.transform;
             if (parent) t.SetParent(parent, false);
-            else if (position == null) { t.localPosition = sourceGo.transform.position; t.localRotation = sourceGo.transform.rotation; }
-            if (position != null) { t.position = position.Value; t.rotation = rotation.Value; }
+            t.position = position;
+            t.rotation = rotation;
             root.SetActive(sourceGo.activeSelf);
             return (T)map[original];
         }

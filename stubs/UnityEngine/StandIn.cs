@@ -53,12 +53,10 @@ namespace UnityEngine
             {
                 FixedNow += Time.fixedDeltaTime;
                 InFixed = true;
-                try
-                {
-                    Run(Phases()[1], m => m.FixedUpdate);
-                    Physics.StandInStep(Time.fixedDeltaTime);
-                }
-                finally { InFixed = false; }
+                Run(Phases()[1], m => m.FixedUpdate);
+                try { Physics.StandInStep(Time.fixedDeltaTime); }
+                catch (Exception error) { Report(error); }
+                InFixed = false;
             }
             RunStarts();
             Run(Phases()[0], m => m.Update);
@@ -76,7 +74,8 @@ namespace UnityEngine
             FlushDestroys();
             var previous = new Scene(SceneHandle);
             SceneHandle++;
-            SceneManager.Raise(previous, new Scene(SceneHandle));
+            try { SceneManager.Raise(previous, new Scene(SceneHandle)); }
+            catch (Exception error) { Report(error); }
         }
 
         // stand-in only: a prefab asset (not in the scene, never wakes, not found, kept across scenes)
@@ -95,7 +94,7 @@ namespace UnityEngine
             foreach (var c in target.comps.ToArray())
             {
                 if (!(c is MonoBehaviour mb) || !mb.enabledSelf || c.destroyed) continue;
-                var m = Messages.Of(c.GetType()).Named(message, argument);
+                var m = c.Messages.Named(message, argument);
                 if (m != null) Call(c, m, m.GetParameters().Length == 1 ? new[] { argument } : null);
             }
         }
@@ -146,7 +145,7 @@ namespace UnityEngine
             if (!c.awoken)
             {
                 c.awoken = true;
-                Call(c, Messages.Of(c.GetType()).Awake);
+                Call(c, c.Messages.Awake);
             }
             if (c.Enabled && c.go.activeH && !c.destroyed) Enable(c);
         }
@@ -161,19 +160,19 @@ namespace UnityEngine
         {
             if (c.enabledCalled) return;
             c.enabledCalled = true;
-            live.Add(c);
-            phases = null;
-            if (!c.started) pendingStart.Add(c);
-            Call(c, Messages.Of(c.GetType()).OnEnable);
+            var m = c.Messages;
+            if (m.Looped) { live.Add(c); phases = null; }
+            if (m.Start == null) c.started = true;
+            else if (!c.started) pendingStart.Add(c);
+            Call(c, m.OnEnable);
         }
 
         internal static void Disable(Component c)
         {
             if (!c.enabledCalled) return;
             c.enabledCalled = false;
-            live.Remove(c);
-            phases = null;
-            Call(c, Messages.Of(c.GetType()).OnDisable);
+            if (c.Messages.Looped) { live.Remove(c); phases = null; }
+            Call(c, c.Messages.OnDisable);
         }
 
         internal static void DestroyNow(Object obj)
@@ -185,7 +184,7 @@ namespace UnityEngine
                 var tree = go.GetComponentsInChildren<Transform>(true).Select(x => x.gameObject).ToArray();
                 foreach (var g in tree) g.dying = true;
                 foreach (var g in tree) foreach (var c in g.comps.ToArray()) Sleep(c);
-                foreach (var g in tree) foreach (var c in g.comps.ToArray()) if (c.awoken) Call(c, Messages.Of(c.GetType()).OnDestroy);
+                foreach (var g in tree) foreach (var c in g.comps.ToArray()) if (c.awoken) Call(c, c.Messages.OnDestroy);
                 go.transform.parentT?.children.Remove(go.transform);
                 foreach (var g in tree)
                 {
@@ -197,7 +196,7 @@ namespace UnityEngine
             else if (obj is Component c)
             {
                 Sleep(c);
-                if (c.awoken) Call(c, Messages.Of(c.GetType()).OnDestroy);
+                if (c.awoken) Call(c, c.Messages.OnDestroy);
                 c.go.comps.Remove(c);
                 Components.Remove(c);
             }
@@ -221,16 +220,16 @@ namespace UnityEngine
         {
             if (phases != null) return phases;
             var sorted = Sorted(live);
-            return phases = phaseMessages.Select(p => sorted.Where(c => p(Messages.Of(c.GetType())) != null).ToArray()).ToArray();
+            return phases = phaseMessages.Select(p => sorted.Where(c => p(c.Messages) != null).ToArray()).ToArray();
         }
 
         static Component[] Sorted(IEnumerable<Component> list) =>
-            list.OrderBy(c => Messages.Of(c.GetType()).Order).ThenBy(c => c.GetInstanceID()).ToArray();
+            list.OrderBy(c => c.Messages.Order).ThenBy(c => c.GetInstanceID()).ToArray();
 
         static void Run(Component[] list, Func<Messages, MethodInfo> message)
         {
             foreach (var c in list)
-                if (c.enabledCalled && c.started && !c.destroyed) Call(c, message(Messages.Of(c.GetType())));
+                if (c.enabledCalled && c.started && !c.destroyed) Call(c, message(c.Messages));
         }
 
         static void RunStarts()
@@ -243,7 +242,7 @@ namespace UnityEngine
                 {
                     if (c.started || !c.enabledCalled || c.destroyed) continue;
                     c.started = true;
-                    Call(c, Messages.Of(c.GetType()).Start);
+                    Call(c, c.Messages.Start);
                 }
             }
         }
@@ -267,6 +266,7 @@ namespace UnityEngine
             readonly Dictionary<string, MethodInfo> named = new();
             internal MethodInfo Awake, OnEnable, Start, Update, FixedUpdate, LateUpdate, OnGUI, OnDisable, OnDestroy;
             internal int Order;
+            internal bool Looped => Update != null || FixedUpdate != null || LateUpdate != null || OnGUI != null;
 
             Messages(Type t)
             {
