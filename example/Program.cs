@@ -10,7 +10,7 @@ manager.AddComponent<EnemyMod>();
 
 // The game generates a level with one local player, who then presses F3.
 StandInGame.Boot();
-StandInGame.GenerateLevel(levelsCompleted: 1);
+StandInGame.GenerateLevel(levelsCompleted: 0);
 StandInGame.AddPlayer(StandInGame.RoomCenter(1), Vector3.forward);
 StandIn.Step();
 StandIn.PressKey(KeyCode.F3);
