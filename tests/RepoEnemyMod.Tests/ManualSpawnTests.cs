@@ -58,6 +58,8 @@ public class ManualSpawnTests
 
         StandIn.EndScene();
         StandInGame.GenerateLevel(levelsCompleted: 0);
+        PressF3();
+        Assert.True(Shows("F3: you need a living player in the level."));
         var player = StandInGame.AddPlayer(StandInGame.RoomCenter(1), Vector3.forward);
         Vector3 at = player.transform.position;
         StandInGame.AddWall(at + new Vector3(1.5f, 1.5f, 0f), new Vector3(0.2f, 3f, 3.2f));
