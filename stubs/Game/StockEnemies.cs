@@ -29,6 +29,20 @@ static class StockEnemy
         direction.y = 0f;
         return direction.sqrMagnitude > 0.01f ? Quaternion.LookRotation(direction) : current;
     }
+
+    // A charge at a stored point: faces it, strikes in its last second, and reports when it is over.
+    internal static bool Charge(MonoBehaviour controller, bool charging, Vector3 point, ref Quaternion rotationTarget, ref float stateTimer)
+    {
+        bool over = false;
+        if (charging)
+        {
+            rotationTarget = Face(controller, point, rotationTarget);
+            over = (stateTimer -= Time.deltaTime) <= 0f;
+        }
+        Attack(controller, charging && !over && stateTimer < 1f);
+        controller.transform.rotation = Quaternion.RotateTowards(controller.transform.rotation, rotationTarget, 360f * Time.deltaTime);
+        return over;
+    }
 }
 
 public class EnemyRobe : MonoBehaviour
@@ -199,14 +213,8 @@ public class EnemyBeamer : MonoBehaviour
 
     void Update()
     {
-        if (!StockEnemy.Active(this, out _)) return;
-        if (currentState == State.Melee)
-        {
-            rotationTarget = StockEnemy.Face(this, meleeTarget, rotationTarget);
-            if ((stateTimer -= Time.deltaTime) <= 0f) UpdateState(State.Idle);
-        }
-        StockEnemy.Attack(this, currentState == State.Melee && stateTimer < 1f);
-        transform.rotation = Quaternion.RotateTowards(transform.rotation, rotationTarget, 360f * Time.deltaTime);
+        if (StockEnemy.Active(this, out _) && StockEnemy.Charge(this, currentState == State.Melee, meleeTarget, ref rotationTarget, ref stateTimer))
+            UpdateState(State.Idle);
     }
 
     void UpdateState(State _state) { currentState = _state; stateTimer = 2f; }
@@ -228,14 +236,8 @@ public class EnemyRunner : MonoBehaviour
 
     void Update()
     {
-        if (!StockEnemy.Active(this, out _)) return;
-        if (currentState == State.AttackStuckPlayer)
-        {
-            rotationTarget = StockEnemy.Face(this, stuckAttackTarget, rotationTarget);
-            if ((stateTimer -= Time.deltaTime) <= 0f) UpdateState(State.Idle);
-        }
-        StockEnemy.Attack(this, currentState == State.AttackStuckPlayer && stateTimer < 1f);
-        transform.rotation = Quaternion.RotateTowards(transform.rotation, rotationTarget, 360f * Time.deltaTime);
+        if (StockEnemy.Active(this, out _) && StockEnemy.Charge(this, currentState == State.AttackStuckPlayer, stuckAttackTarget, ref rotationTarget, ref stateTimer))
+            UpdateState(State.Idle);
     }
 
     void UpdateState(State _state) { currentState = _state; stateTimer = 2f; }
