@@ -23,7 +23,6 @@ namespace Photon.Realtime
         public string NickName { get; set; }
         public bool IsInactive { get; internal set; }
         public ExitGames.Client.Photon.Hashtable CustomProperties { get; } = new();
-        public bool IsLocal => this == Pun.PhotonNetwork.LocalPlayer;
         public bool IsMasterClient => this == Pun.PhotonNetwork.MasterClient;
 
         internal Player(int actorNumber, string nickName) { ActorNumber = actorNumber; NickName = nickName; }
