@@ -90,7 +90,7 @@ public class EnemyParent : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Spawn()
+    void Spawn()
     {
         if (Spawned) return;
         Spawned = true;
@@ -113,10 +113,24 @@ public class EnemyParent : MonoBehaviour
         if (Enemy)
         {
             var health = Enemy.GetComponent<EnemyHealth>();
-            if (health && health.dead && health.spawnValuable) health.spawnValuableCurrent++;
+            if (health && health.dead && health.spawnValuable)
+            {
+                health.spawnValuableCurrent++;
+                DropOrb(Enemy.CenterTransform ? Enemy.CenterTransform.position : Enemy.transform.position);
+            }
             Enemy.CurrentState = EnemyState.Despawn;
         }
         if (EnableObject) EnableObject.SetActive(false);
+    }
+
+    // A killed enemy leaves a valuable orb where it died: a small grabbable ball that falls to the floor.
+    static void DropOrb(Vector3 position)
+    {
+        var orb = new GameObject("Enemy Valuable") { layer = LayerMask.NameToLayer("PhysGrabObject") };
+        orb.transform.position = position;
+        orb.AddComponent<SphereCollider>().radius = 0.2f;
+        orb.AddComponent<Rigidbody>().mass = 0.5f;
+        orb.AddComponent<PhysGrabObject>();
     }
 }
 
