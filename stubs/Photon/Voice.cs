@@ -71,6 +71,7 @@ namespace Photon.Voice.Unity
         bool transmitEnabled = true;
 
         public bool RecordingEnabled => voice != null;
+        internal LocalVoice StandInVoice => voice; // stand-in only: the voice this recorder started
 
         public bool TransmitEnabled
         {
