@@ -68,13 +68,9 @@ public class VoiceTests
         SayAndSee(1, "speak then pause");
         Assert.False(voice.isPlaying);
 
-        // After the player's pause (measured in real milliseconds) Echo says the phrase.
-        int start = Environment.TickCount;
-        while (!voice.isPlaying && Environment.TickCount - start < 3000)
-        {
-            Thread.Sleep(15);
-            StandIn.Step();
-        }
+        // After the player's pause (measured in real milliseconds) Echo says the phrase, while it is still near.
+        Thread.Sleep(1300);
+        for (int frame = 0; frame < 30 && !voice.isPlaying; frame++) StandIn.Step();
         Assert.True(voice.isPlaying);
         Assert.InRange(voice.clip.length, 1f, 1.15f);
         var heard = new float[512];
