@@ -1,5 +1,6 @@
 // Stand-in for the host game's cosmetics (equipped items, assets, slot parents and their conditions), written from the plug-in's calls.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class PlayerCosmetics : MonoBehaviour
@@ -14,9 +15,53 @@ public class PlayerCosmetics : MonoBehaviour
         public List<Transform> baseMeshes = new();
     }
     public List<CosmeticParent> cosmeticParents = new();
-    public bool firstSetup;
+    public bool firstSetup = true;
     public int[] colorsEquipped = { 0 };
     public List<Cosmetic> cosmeticEquipped = new();
+    // stand-in only: the outfit this player chose (cosmetic resource paths, palette colour) and when it arrives
+    internal string[] standInOutfit = new string[0];
+    internal int standInColour;
+    internal float standInOutfitAt;
+    internal static readonly Color[] StandInPalette = { new(0.6f, 0.6f, 0.6f, 1f), Color.red, Color.green, new(0f, 0f, 1f, 1f), new(1f, 0.92f, 0.016f, 1f), new(1f, 0.5f, 0f, 1f), new(0.6f, 0.2f, 0.8f, 1f), Color.white };
+
+    // First setup ends once the outfit has arrived: the body takes its colour and each cosmetic is put on under its slot's parent.
+    void Update()
+    {
+        if (!firstSetup || Time.time < standInOutfitAt) return;
+        foreach (var old in cosmeticEquipped) if (old) Destroy(old.gameObject);
+        cosmeticEquipped.Clear();
+        var visuals = GetComponent<PlayerAvatarVisuals>();
+        var colour = StandInPalette[Mathf.Clamp(standInColour, 0, StandInPalette.Length - 1)];
+        Material body = null;
+        foreach (var renderer in visuals.meshParent.GetComponentsInChildren<Renderer>(true))
+            for (int i = 0; i < renderer.sharedMaterials.Length; i++)
+                if (renderer.sharedMaterials[i] && renderer.sharedMaterials[i].name == "Player Avatar - Body")
+                {
+                    if (!body) { body = new Material(renderer.sharedMaterials[i]); body.SetColor("_AlbedoColor", colour); }
+                    renderer.sharedMaterials[i] = body;
+                }
+        foreach (var path in standInOutfit)
+        {
+            var prefab = Resources.Load<GameObject>(path);
+            var slot = prefab ? cosmeticParents.Find(p => p.cosmeticType == prefab.GetComponent<Cosmetic>().type) : null;
+            if (slot == null) continue;
+            var item = Instantiate(prefab, slot.parent.position, slot.parent.rotation, slot.parent).GetComponent<Cosmetic>();
+            if (!slot.resetTransform) item.transform.localPosition = prefab.transform.localPosition;
+            item.gameObject.SetActive(true);
+            cosmeticEquipped.Add(item);
+        }
+        // An item with an offset condition takes the first offset that another worn item's slot matches.
+        foreach (var condition in cosmeticEquipped.SelectMany(c => c.GetComponentsInChildren<CosmeticOffsetCondition>(true)))
+        {
+            var offset = condition.offsets.Find(o => cosmeticEquipped.Any(c => !condition.transform.IsChildOf(c.transform) && o.cosmeticTypes.Contains(c.type)));
+            if (offset == null) continue;
+            condition.transform.localPosition = offset.position;
+            condition.transform.localEulerAngles = offset.rotation;
+            condition.transform.localScale = offset.scale;
+        }
+        colorsEquipped = new[] { standInColour };
+        firstSetup = false;
+    }
 }
 
 public class Cosmetic : MonoBehaviour

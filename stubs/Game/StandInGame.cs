@@ -30,7 +30,7 @@ public static partial class StandInGame
         game.AddComponent<DataDirector>();
         game.AddComponent<SessionManager>();
         game.AddComponent<GameplayManager>();
-        game.AddComponent<MetaManager>();
+        game.AddComponent<MetaManager>().cosmeticAssets.AddRange(cosmeticAssets);
         game.AddComponent<ProgressionManager>();
         game.AddComponent<Materials>();
         game.AddComponent<HUDCanvas>();
@@ -194,7 +194,12 @@ public static partial class StandInGame
         visuals.bodyTopUpTransform = Part(visuals.tiltTransform, "Body Top Up", new Vector3(0f, 0.9f, 0f));
         visuals.bodyTopSideTransform = Part(visuals.bodyTopUpTransform, "Body Top Side", Vector3.zero);
         var top = visuals.bodyTopSideTransform;
-        Mesh(Part(top, "Body", new Vector3(0f, 0.2f, 0f)), skin);
+        // The body is skinned to the tilt, body-top and head bones.
+        var bodySkin = Part(meshRoot, "Body", Vector3.zero).gameObject.AddComponent<SkinnedMeshRenderer>();
+        bodySkin.sharedMesh = new Mesh { name = "Body" };
+        bodySkin.sharedMaterial = skin;
+        bodySkin.rootBone = visuals.tiltTransform;
+        bodySkin.localBounds = new Bounds(new Vector3(0f, 0.9f, 0f), new Vector3(0.7f, 1.8f, 0.5f));
         visuals.bodyTopFlatTransform = Part(top, "Body Top Flat", new Vector3(0f, 0.3f, 0f), false);
         var healthHide = Part(top, "Health Hide", new Vector3(0f, 0.25f, 0.2f));
         var healthMaterial = Material("Player Avatar - Health", "_OffsetX", "_AlbedoColor", "_EmissionColor");
@@ -211,6 +216,7 @@ public static partial class StandInGame
         leftArm.flashlightPose = new Vector3(-60f, 0f, 0f);
         var head = visuals.headUpTransform = Part(top, "Head Up", new Vector3(0f, 0.5f, 0f));
         visuals.headSideTransform = Part(head, "Head Side", Vector3.zero);
+        bodySkin.bones = new[] { visuals.tiltTransform, visuals.bodyTopUpTransform, top, head, visuals.headSideTransform };
         var face = visuals.headSideTransform;
         Mesh(Part(face, "Head", new Vector3(0f, 0.15f, 0f)), skin);
         visuals.headBottomFlatTransform = Part(face, "Head Bottom Flat", Vector3.zero, false);
@@ -221,7 +227,7 @@ public static partial class StandInGame
         foreach (var side in new[] { "Left", "Right" })
         {
             var eye = Part(face, "Eye " + side, new Vector3(side == "Left" ? -0.08f : 0.08f, 0.15f, 0.15f));
-            var lid = Part(eye, "Eyelid " + side, Vector3.zero);
+            var lid = Part(eye, "Eyelid " + side, Vector3.zero, false);
             Mesh(Part(lid, "Eyelid Mesh", Vector3.zero), skin);
             var pupil = Part(eye, "Pupil " + side, Vector3.zero);
             Mesh(Part(pupil, "Pupil Mesh", Vector3.zero), skin);
@@ -302,16 +308,6 @@ public static partial class StandInGame
         namePrefab.SetActive(true);
         StandIn.MakeAsset(namePrefab);
 
-        foreach (var (slot, name) in new[] { (0, "Hat - Cap"), (0, "Hat - Beanie"), (0, "Hat - Beret"), (18, "Eyewear - Square Glasses"), (18, "Eyewear - Monocle"), (18, "Eyewear - Shades"), (32, "Face Bottom - Moustache Thin"), (32, "Face Bottom - Moustache Huge"), (32, "Face Bottom - Clown nose") })
-        {
-            var item = new GameObject("Cosmetic - " + name);
-            item.SetActive(false);
-            var cosmetic = item.AddComponent<Cosmetic>();
-            cosmetic.type = (SemiFunc.CosmeticType)slot;
-            var mesh = Part(item.transform, "Mesh", Vector3.zero);
-            Mesh(mesh, Material("Cosmetic - " + name));
-            cosmetic.meshParents.Add(mesh);
-            Resources.Register("cosmetics/Cosmetic - " + name, item);
-        }
+        RegisterCosmetics();
     }
 }
