@@ -50,13 +50,26 @@ namespace UnityEngine
         }
     }
 
-    // The capsule runs along its local y axis.
+    // The capsule runs along its local y axis; its world box is the box around the two end spheres, however it is turned.
     public class CapsuleCollider : Collider
     {
         public Vector3 center;
         public float radius = .5f, height = 2f;
         protected override Vector3 LocalCenter => center;
         protected override Vector3 LocalExtents => new(radius, Mathf.Max(height * .5f, radius), radius);
+        public override Bounds bounds
+        {
+            get
+            {
+                var s = transform.lossyScale;
+                float r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.z));
+                var half = Vector3.up * Mathf.Max(0f, height * .5f - radius);
+                Vector3 a = transform.TransformPoint(center + half), b = transform.TransformPoint(center - half);
+                var box = new Bounds();
+                box.SetMinMax(Vector3.Min(a, b) - Vector3.one * r, Vector3.Max(a, b) + Vector3.one * r);
+                return box;
+            }
+        }
     }
 
     public struct JointLimits
