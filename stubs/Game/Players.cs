@@ -34,10 +34,12 @@ public class PlayerAvatar : MonoBehaviour
         measured = true;
     }
 
-    // A knock affects the player's body while it tumbles; a standing stand-in player is moved by the host only.
+    // An impulse on the avatar's own body: kinematic while standing (the host moves a stand-in player) and carried by
+    // the tumble body while tumbling, so only the tumble's own force moves a knocked-down player.
     public void ForceImpulse(Vector3 force)
     {
-        if (isTumbling && tumble) tumble.TumbleForce(force);
+        var body = GetComponent<Rigidbody>();
+        if (body) body.AddForce(force, ForceMode.Impulse);
     }
 
     internal int healedOthers; // stand-in only
@@ -135,8 +137,8 @@ public class PlayerTumble : MonoBehaviour
     }
 
     public void TumbleOverrideTime(float time) => overrideUntil = Mathf.Max(overrideUntil, Time.time + time);
-    public void TumbleForce(Vector3 force) { if (isTumbling && body) body.velocity += force; }
-    public void TumbleTorque(Vector3 torque) { if (isTumbling && body) body.angularVelocity += torque; }
+    public void TumbleForce(Vector3 force) { if (isTumbling && body) body.AddForce(force, ForceMode.Impulse); }
+    public void TumbleTorque(Vector3 torque) { if (isTumbling && body) body.AddTorque(torque, ForceMode.Impulse); }
 
     // A hit by the tumbling player's hurt collider damages the enemy it recorded.
     [MethodImpl(MethodImplOptions.NoInlining)]
