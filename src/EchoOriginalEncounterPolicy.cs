@@ -27,7 +27,7 @@ namespace RepoEnemyMod {
 			if (!originalVisible || activePlayers < 1) { exposedFor = 0f; if (encountered) { encountered = false; eligibleAt = Math.Max(eligibleAt, now + GraceSeconds); } return false; }
 			if (!eligible || now < eligibleAt) { exposedFor = 0f; return false; }
 			if (!float.IsNaN(dt) && !float.IsInfinity(dt)) exposedFor += Math.Max(0f, dt);
-			if (exposedFor < ExposureSeconds) return false;
+			if (exposedFor < ExposureSeconds - 0.001f) return false; // float sums of 0.2 s samples can read 0.39999986
 			// After an encounter the next one waits 8 seconds.
 			encountered = true; exposedFor = 0f; eligibleAt = now + 8f; return true;
 		}
