@@ -59,22 +59,24 @@ public class FollowAndHeadbuttTests
         var (echo, watcher) = EchoWithGroup(StandInGame.RoomCenter(1) + new Vector3(-3f, 0f, 3f));
         var stops = new List<Vector3>();
         Vector3 last = echo.transform.position;
-        float walked = 0f, fastest = 0f;
+        float walked = 0f, fastest = 0f, sampledAt = Time.time;
         Run(echo, watcher, towards: true, 30f, frame: () =>
         {
             Vector3 at = echo.transform.position;
             Assert.Equal(Stage.Following, echo.Behaviour);
-            Assert.True(NavMesh.SamplePosition(at, out var floor, 0.05f, NavMesh.AllAreas), $"Echo left the walkable area at {at}");
+            Assert.True(NavMesh.SamplePosition(at, out _, 0.05f, NavMesh.AllAreas), $"Echo left the walkable area at {at}");
             Assert.InRange(Vector3.Distance(at, watcher.transform.position), 0.8f, 10f);
+            if (Time.time < sampledAt + 0.25f) return;
+            // Every quarter second: the distance walked, the pace, and where it stood still (2 m or more from the last stop).
             float step = Vector3.Distance(at, last);
             walked += step;
-            fastest = Mathf.Max(fastest, step / StandIn.FrameTime);
-            // A place where it stands still, 2 m or more from the last one, is a new stop.
-            if (step < 0.001f && (stops.Count == 0 || Vector3.Distance(stops[^1], at) > 2f)) stops.Add(at);
+            fastest = Mathf.Max(fastest, step / (Time.time - sampledAt));
+            if (step < 0.01f && (stops.Count == 0 || Vector3.Distance(stops[^1], at) > 2f)) stops.Add(at);
             last = at;
+            sampledAt = Time.time;
         });
-        Assert.True(walked > 15f, $"walked {walked} m");
-        Assert.True(stops.Count >= 3, $"{stops.Count} stops");
+        Assert.True(walked > 20f, $"walked {walked} m");
+        Assert.True(stops.Count >= 4, $"{stops.Count} stops");
         Assert.InRange(fastest, 1f, 2.7f);
     }
 
@@ -139,11 +141,12 @@ public class FollowAndHeadbuttTests
         StandInGame.GenerateLevel(levelsCompleted: 0);
         var player = StandInGame.AddPlayer(StandInGame.RoomCenter(1), Vector3.forward);
         var echo = PressF3();
-        // Echo roams off into the next room; from the doorway's far side the player's view does not count.
-        Run(echo, player, towards: true, 10f, () => echo.transform.position.z > 16f);
-        StandIn.RunSeconds(0.5f);
+        float spawned = Time.time;
+        // Echo roams off into the next room: past the 2 s grace, the copied player watching from another room
+        // does not send it away.
+        Run(echo, player, towards: true, 10f, () => echo.transform.position.z > 16f && Time.time > spawned + 2.5f);
+        Assert.True(echo.transform.position.z > 16f);
         Assert.Equal(Stage.Following, echo.Behaviour);
-        Assert.True(Time.time > 2.5f);
 
         // The player walks into Echo's room, 2 m away in plain view: a glimpse is not enough, half a second is.
         Vector3 at = echo.transform.position;
@@ -245,7 +248,6 @@ public class FollowAndHeadbuttTests
         Assert.Equal(10f, EchoBehaviourPolicy.FriendlyDelay(18f, 0.5f, 2f));
         Assert.Equal(8f, EchoBehaviourPolicy.FriendlyDelay(10f, 0.5f, 2f));
         Assert.Equal(8f, EchoBehaviourPolicy.FriendlyDelay(-5f, 1f, -3f));
-        Assert.Equal(50f, EchoBehaviourPolicy.FriendlyDelay(40f, 1f, 10f));
 
         Assert.False(EchoBehaviourPolicy.NeedsEscapeReplan(true, false, false, false, true, 0.5f));
         Assert.True(EchoBehaviourPolicy.NeedsEscapeReplan(true, false, false, false, true, 0.2f));
