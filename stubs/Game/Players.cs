@@ -19,15 +19,18 @@ public class PlayerAvatar : MonoBehaviour
     public string playerName = "";
     public bool isDisabled, isTumbling, isCrouching;
     public Vector3 rbVelocityRaw;
+    internal Vector3 standInRun; // stand-in only: the velocity the host's input runs this player at
     Vector3 lastPosition;
     bool measured;
 
     void Awake() => All.Add(this);
     void OnDestroy() => All.Remove(this);
 
-    // The velocity is measured from the avatar's motion each physics step (the tumble body's while tumbling).
+    // A standing player runs at the host's input; the velocity is measured from the avatar's motion each physics
+    // step (the tumble body's while tumbling).
     void FixedUpdate()
     {
+        if (!isTumbling && !isDisabled) transform.position += standInRun * Time.fixedDeltaTime;
         var position = transform.position;
         rbVelocityRaw = isTumbling && tumble ? tumble.Velocity : measured ? (position - lastPosition) / Time.fixedDeltaTime : Vector3.zero;
         lastPosition = position;

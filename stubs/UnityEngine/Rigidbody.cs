@@ -114,17 +114,20 @@ namespace UnityEngine
     public static partial class Physics
     {
         static HashSet<(int, int)> touching = new();
+        // Grab-only layers are there for grab rays: their colliders take part in no contact.
+        static readonly int grabOnly = LayerMask.GetMask("StaticGrabObject");
+        static bool Solid(Collider c) => c.Live && !c.isTrigger && (grabOnly & (1 << c.gameObject.layer)) == 0;
 
         // stand-in only: one physics step, called by the frame loop after FixedUpdate
         internal static void StandInStep(float deltaTime)
         {
             var bodies = Object.FindObjectsOfType<Rigidbody>();
             foreach (var body in bodies) body.Integrate(deltaTime);
-            var solids = Object.FindObjectsOfType<Collider>().Where(c => c.Live && !c.isTrigger).ToArray();
+            var solids = Object.FindObjectsOfType<Collider>().Where(Solid).ToArray();
             var now = new HashSet<(int, int)>();
             var messages = new List<(GameObject, string, Collision)>();
             foreach (var body in bodies.Where(b => b && b.Dynamic))
-                foreach (var own in body.Colliders.ToArray())
+                foreach (var own in body.Colliders.Where(Solid).ToArray())
                     foreach (var other in solids)
                     {
                         var otherBody = other.attachedRigidbody;
