@@ -25,7 +25,7 @@ internal static class EchoEnemyReactionPolicy
     /// never hold it.
     /// </summary>
     internal static bool KeepRobeFocus(string state, float now, float until)
-        => state is "StuckAttack" or "Attack" && Finite(now) && Finite(until) && now < until;
+        => state is "ChargeV3" or "AttackV3" && Finite(now) && Finite(until) && now < until;
 
     internal static bool CanNotice(bool host, bool live, bool selfOrEcho, bool busyWithPlayer, bool receptiveState, bool lineOfSight, float distance, float range)
         => host && live && !selfOrEcho && !busyWithPlayer && receptiveState && lineOfSight && Finite(distance) && Finite(range) && distance >= 0f && range > 0f && distance <= range;
