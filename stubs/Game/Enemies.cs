@@ -208,7 +208,34 @@ public class EnemyRigidbody : MonoBehaviour
 public class EnemyNavMeshAgent : MonoBehaviour
 {
     NavMeshAgent agent;
-    void Awake() { agent = GetComponent<NavMeshAgent>(); }
+    Rigidbody body;
+    Vector3? walkTo;
+    // stand-in only: the walk reached its point
+    internal bool StandInArrived;
+
+    void Awake() { agent = GetComponent<NavMeshAgent>(); body = GetComponent<Rigidbody>(); }
+
+    // stand-in only: the enemy walks at 1.5 m/s along the walkable area to a point, stopping within a metre of it
+    internal void StandInWalkTo(Vector3 point)
+    {
+        walkTo = point;
+        StandInArrived = false;
+    }
+
+    void FixedUpdate()
+    {
+        if (walkTo is not Vector3 goal || !body) return;
+        var here = transform.position;
+        var next = goal;
+        var path = new NavMeshPath();
+        if (NavMesh.CalculatePath(here, goal, NavMesh.AllAreas, path))
+            foreach (var corner in path.corners)
+                if (new Vector3(corner.x - here.x, 0f, corner.z - here.z).magnitude > 0.05f) { next = corner; break; }
+        var flat = new Vector3(goal.x - here.x, 0f, goal.z - here.z);
+        if (flat.magnitude < 1f) { ResetPath(); StandInArrived = true; return; }
+        var step = new Vector3(next.x - here.x, 0f, next.z - here.z).normalized * 1.5f;
+        body.velocity = new Vector3(step.x, body.velocity.y, step.z);
+    }
 
     public void Warp(Vector3 _position)
     {
@@ -219,6 +246,9 @@ public class EnemyNavMeshAgent : MonoBehaviour
     public void ResetPath()
     {
         if (agent && agent.enabled && agent.isOnNavMesh) agent.ResetPath();
+        if (walkTo == null || !body) return;
+        walkTo = null;
+        body.velocity = new Vector3(0f, body.velocity.y, 0f);
     }
 }
 
@@ -259,6 +289,27 @@ public class EnemyStateInvestigate : MonoBehaviour
     public UnityEvent onInvestigateTriggered = new UnityEvent();
     // stand-in only: the last point this enemy was sent to
     internal Vector3 StandInPosition;
+    Enemy enemy;
+    EnemyNavMeshAgent agent;
+    float lookTimer;
+
+    void Awake()
+    {
+        enemy = GetComponent<Enemy>();
+        agent = GetComponent<EnemyNavMeshAgent>();
+    }
+
+    // An enemy that reached the point stands there looking for 8 s, then roams again.
+    void Update()
+    {
+        if (!enemy || !enemy.MasterClient) return;
+        if (enemy.CurrentState == EnemyState.Investigate && agent && agent.StandInArrived)
+        {
+            enemy.CurrentState = EnemyState.Stand_Investigate;
+            lookTimer = 8f;
+        }
+        else if (enemy.CurrentState == EnemyState.Stand_Investigate && (lookTimer -= Time.deltaTime) <= 0f) enemy.CurrentState = EnemyState.Roaming;
+    }
 
     public void Set(Vector3 _position, bool _pathfindOnly) => SetRPC(_position, _pathfindOnly, default);
 

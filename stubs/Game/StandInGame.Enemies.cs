@@ -4,13 +4,16 @@ using UnityEngine;
 
 public static partial class StandInGame
 {
-    // stand-in only: a stock monster (parent, body with Enemy, health, vision, states, rigidbody and the kind's controller) that spawns at once
-    public static T AddMonster<T>(Vector3 position) where T : MonoBehaviour
+    // stand-in only: a stock monster (parent, body with Enemy, health, vision, states, rigidbody and the kind's controller, which
+    // listens to its investigate event) looking along facing, that spawns at once
+    public static T AddMonster<T>(Vector3 position, Vector3 facing = default) where T : MonoBehaviour
     {
         string kind = typeof(T).Name.Replace("Enemy", "");
         var root = new GameObject("Enemy - " + kind);
         root.SetActive(false);
         root.transform.position = position;
+        facing.y = 0f;
+        if (facing.sqrMagnitude > 0.0001f) root.transform.rotation = Quaternion.LookRotation(facing);
         root.AddComponent<PhotonView>();
         var parent = root.AddComponent<EnemyParent>();
         parent.enemyName = kind;
@@ -58,6 +61,7 @@ public static partial class StandInGame
             hurt.enemyHost = enemy;
         }
         var controller = body.AddComponent<T>();
+        body.GetComponent<EnemyStateInvestigate>().onInvestigateTriggered.AddPersistentListener(controller, "OnInvestigate");
         root.SetActive(true);
         if (EnemyDirector.instance) EnemyDirector.instance.enemiesSpawned.Add(parent);
         return controller;

@@ -11,10 +11,23 @@ static class StockEnemy
         return enemy && enemy.MasterClient && enemy.CurrentState is not (EnemyState.Spawn or EnemyState.Despawn or EnemyState.Stunned or EnemyState.None);
     }
 
-    internal static void OnInvestigate(MonoBehaviour controller, System.Action<Vector3> react)
+    // The investigate event's listener (the controller, set in the prefab): an idle, roaming or investigating
+    // monster turns to the point and walks there; an attacking one ignores it.
+    internal static bool Investigate(MonoBehaviour controller, System.Enum state, ref Quaternion rotationTarget)
     {
         var investigate = controller.GetComponent<EnemyStateInvestigate>();
-        if (investigate) investigate.onInvestigateTriggered.AddListener(() => react(investigate.StandInPosition));
+        if (state.ToString() is not ("Idle" or "Roam" or "Investigate") || !investigate || !Active(controller, out _)) return false;
+        rotationTarget = Face(controller, investigate.StandInPosition, rotationTarget);
+        var agent = controller.GetComponent<EnemyNavMeshAgent>();
+        if (agent) agent.StandInWalkTo(investigate.StandInPosition);
+        return true;
+    }
+
+    // Any state but investigating stops the walk.
+    internal static void Enter(MonoBehaviour controller, bool investigating)
+    {
+        var agent = controller.GetComponent<EnemyNavMeshAgent>();
+        if (agent && !investigating) agent.ResetPath();
     }
 
     internal static void Attack(MonoBehaviour controller, bool on)
@@ -52,29 +65,37 @@ public class EnemyRobe : MonoBehaviour
     public Quaternion rotationTarget = Quaternion.identity;
     public Vector3 stuckAttackTarget;
     public SpringQuaternion rotationSpring = new SpringQuaternion();
-    float stateTimer;
+    float stateTimer, strikeTimer;
 
-    void Awake()
-    {
-        rotationTarget = transform.rotation;
-        StockEnemy.OnInvestigate(this, point => { rotationTarget = StockEnemy.Face(this, point, rotationTarget); UpdateState(State.Investigate); });
-    }
+    void Awake() { rotationTarget = transform.rotation; }
+
+    void OnInvestigate() { if (StockEnemy.Investigate(this, currentState, ref rotationTarget)) UpdateState(State.Investigate); }
 
     void Update()
     {
         if (!StockEnemy.Active(this, out _)) return;
         stateTimer -= Time.deltaTime;
-        if (currentState is State.ChargeV3 or State.AttackV3) rotationTarget = StockEnemy.Face(this, stuckAttackTarget, rotationTarget);
-        if (currentState == State.ChargeV3 && stateTimer <= 0f) UpdateState(State.AttackV3);
-        if (currentState == State.AttackV3) StateAttack();
-        StockEnemy.Attack(this, currentState == State.AttackV3);
+        strikeTimer -= Time.deltaTime;
+        if (currentState is State.ChargeV3 or State.AttackV3) StateAttack();
+        StockEnemy.Attack(this, strikeTimer > 0f);
         RotationLogic();
     }
 
-    void UpdateState(State _state) { currentState = _state; stateTimer = 1f; }
+    void UpdateState(State _state) { StockEnemy.Enter(this, _state == State.Investigate); currentState = _state; stateTimer = 1f; }
 
+    // Its attack on the stuck spot, keeping the facing it had: a second's charge, a half-second strike, a second's
+    // recovery, then it charges again.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void StateAttack() { if (stateTimer <= 0f) UpdateState(State.Idle); }
+    void StateAttack()
+    {
+        if (stateTimer > 0f) return;
+        if (currentState == State.AttackV3) UpdateState(State.ChargeV3);
+        else
+        {
+            UpdateState(State.AttackV3);
+            strikeTimer = 0.5f;
+        }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void RotationLogic() { transform.rotation = SemiFunc.SpringQuaternionGet(rotationSpring, rotationTarget, -1f); }
@@ -99,8 +120,9 @@ public class EnemyBowtie : MonoBehaviour
             verticalRotationTransform = new GameObject("Vertical Rotation").transform;
             verticalRotationTransform.SetParent(transform, false);
         }
-        StockEnemy.OnInvestigate(this, point => { horizontalRotationTarget = StockEnemy.Face(this, point, horizontalRotationTarget); UpdateState(State.Investigate); });
     }
+
+    void OnInvestigate() { if (StockEnemy.Investigate(this, currentState, ref horizontalRotationTarget)) UpdateState(State.Investigate); }
 
     void Update()
     {
@@ -116,7 +138,7 @@ public class EnemyBowtie : MonoBehaviour
         VerticalRotationLogic();
     }
 
-    void UpdateState(State _state) { currentState = _state; stateTimer = 1f; }
+    void UpdateState(State _state) { StockEnemy.Enter(this, _state == State.Investigate); currentState = _state; stateTimer = 1f; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void HorizontalRotationLogic() { transform.rotation = SemiFunc.SpringQuaternionGet(horizontalRotationSpring, horizontalRotationTarget); }
@@ -136,8 +158,9 @@ public class EnemySlowWalker : MonoBehaviour
     void Awake()
     {
         rotationTarget = transform.rotation;
-        StockEnemy.OnInvestigate(this, point => { rotationTarget = StockEnemy.Face(this, point, rotationTarget); UpdateState(State.Investigate); });
     }
+
+    void OnInvestigate() { if (StockEnemy.Investigate(this, currentState, ref rotationTarget)) UpdateState(State.Investigate); }
 
     void Update()
     {
@@ -147,7 +170,7 @@ public class EnemySlowWalker : MonoBehaviour
         RotationLogic();
     }
 
-    void UpdateState(State _state) { currentState = _state; stateTimer = 2f; }
+    void UpdateState(State _state) { StockEnemy.Enter(this, _state == State.Investigate); currentState = _state; stateTimer = 2f; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void RotationLogic() { transform.rotation = SemiFunc.SpringQuaternionGet(horizontalRotationSpring, rotationTarget); }
@@ -165,8 +188,9 @@ public class EnemyTumbler : MonoBehaviour
     void Awake()
     {
         mainMeshTargetRotation = transform.rotation;
-        StockEnemy.OnInvestigate(this, point => { mainMeshTargetRotation = StockEnemy.Face(this, point, mainMeshTargetRotation); UpdateState(State.Investigate); });
     }
+
+    void OnInvestigate() { if (StockEnemy.Investigate(this, currentState, ref mainMeshTargetRotation)) UpdateState(State.Investigate); }
 
     void Update()
     {
@@ -177,7 +201,7 @@ public class EnemyTumbler : MonoBehaviour
         RotationLogic();
     }
 
-    void UpdateState(State _state) { currentState = _state; stateTimer = 1f; stateImpulse = true; }
+    void UpdateState(State _state) { StockEnemy.Enter(this, _state == State.Investigate); currentState = _state; stateTimer = 1f; stateImpulse = true; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void StateTumble()
@@ -208,8 +232,9 @@ public class EnemyBeamer : MonoBehaviour
     void Awake()
     {
         rotationTarget = transform.rotation;
-        StockEnemy.OnInvestigate(this, point => { rotationTarget = StockEnemy.Face(this, point, rotationTarget); UpdateState(State.Investigate); });
     }
+
+    void OnInvestigate() { if (StockEnemy.Investigate(this, currentState, ref rotationTarget)) UpdateState(State.Investigate); }
 
     void Update()
     {
@@ -217,7 +242,7 @@ public class EnemyBeamer : MonoBehaviour
             UpdateState(State.Idle);
     }
 
-    void UpdateState(State _state) { currentState = _state; stateTimer = 2f; }
+    void UpdateState(State _state) { StockEnemy.Enter(this, _state == State.Investigate); currentState = _state; stateTimer = 2f; }
 }
 
 public class EnemyRunner : MonoBehaviour
@@ -231,8 +256,9 @@ public class EnemyRunner : MonoBehaviour
     void Awake()
     {
         rotationTarget = transform.rotation;
-        StockEnemy.OnInvestigate(this, point => { rotationTarget = StockEnemy.Face(this, point, rotationTarget); UpdateState(State.Investigate); });
     }
+
+    void OnInvestigate() { if (StockEnemy.Investigate(this, currentState, ref rotationTarget)) UpdateState(State.Investigate); }
 
     void Update()
     {
@@ -240,7 +266,7 @@ public class EnemyRunner : MonoBehaviour
             UpdateState(State.Idle);
     }
 
-    void UpdateState(State _state) { currentState = _state; stateTimer = 2f; }
+    void UpdateState(State _state) { StockEnemy.Enter(this, _state == State.Investigate); currentState = _state; stateTimer = 2f; }
 }
 
 public class EnemyFloater : MonoBehaviour
@@ -253,7 +279,12 @@ public class EnemyFloater : MonoBehaviour
     {
         attack = GetComponentInChildren<FloaterAttackLogic>(true);
         if (attack) attack.enabled = false;
-        StockEnemy.OnInvestigate(this, _ => UpdateState(State.Investigate));
+    }
+
+    void OnInvestigate()
+    {
+        var facing = transform.rotation;
+        if (StockEnemy.Investigate(this, currentState, ref facing)) UpdateState(State.Investigate);
     }
 
     void Update()
@@ -264,6 +295,7 @@ public class EnemyFloater : MonoBehaviour
 
     void UpdateState(State _state)
     {
+        StockEnemy.Enter(this, _state == State.Investigate);
         currentState = _state;
         if (attack) attack.enabled = _state == State.Attack;
     }
