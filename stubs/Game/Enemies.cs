@@ -224,7 +224,14 @@ public class EnemyNavMeshAgent : MonoBehaviour
 
     void FixedUpdate()
     {
-        if (walkTo is not Vector3 goal || !body) return;
+        if (!body) return;
+        if (walkTo is not Vector3 goal)
+        {
+            // Off a walk, an enemy on its feet stays where its agent holds it (a push does not slide it away).
+            if (Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, out _, 0.2f, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore))
+                body.velocity = new Vector3(0f, body.velocity.y, 0f);
+            return;
+        }
         var here = transform.position;
         var next = goal;
         var path = new NavMeshPath();
