@@ -151,6 +151,8 @@ public class MonsterTests
         Run(echo, friend, 1f);
         var walker = Monster(StandInGame.AddMonster<EnemySlowWalker>, echo, friend, 10f, facing: true, investigating: false);
         Assert.False(Hidden(walker, echo));
+        // It plans a spot out of the monster's sight and sets off for it (it stops steering there once 11 m from the
+        // monster, so whether it arrives depends on where the spot lies).
         Run(echo, friend, 1f, () => tactics.CoverPlans > 0);
         Vector3 cover = tactics.Destination;
         Assert.True(Physics.Linecast(walker.GetComponent<Enemy>().CenterTransform.position, cover + Vector3.up * 0.7f,
