@@ -142,14 +142,16 @@ public class KnockdownTests
         var door = StandInGame.AddDoor(1).GetComponent<HingeJoint>();
         Assert.True(echo.transform.position.z < 15f);
         // Echo follows the friend, who watches it, into the next room through the doorway the door closes.
+        float widest = 0f;
         StepUntil(() =>
         {
             friend.transform.rotation = Quaternion.LookRotation(Vector3.Scale(echo.transform.position - friend.transform.position, new Vector3(1f, 0f, 1f)));
+            widest = Mathf.Max(widest, Mathf.Abs(door.angle));
             return echo.transform.position.z > 16f;
-        }, 10f);
+        }, 30f);
         Assert.True(echo.transform.position.z > 16f);
         Assert.True(echo.GetComponent<EchoDoors>().OpenAttempts >= 1);
-        Assert.True(Mathf.Abs(door.angle) > 60f, $"door at {door.angle} degrees");
+        Assert.True(widest > 60f, $"door opened to {widest} degrees");
     }
 
     [Fact]

@@ -32,11 +32,15 @@ internal static class PluginHost
         return plugin;
     }
 
-    /// <summary>Loads the plug-in and ends whatever scene the previous test left.</summary>
+    /// <summary>
+    /// Loads the plug-in, ends whatever scene the previous test left and reseeds the engine's random numbers, so a
+    /// test plays the same way whichever tests ran before it.
+    /// </summary>
     internal static EnemyMod Fresh()
     {
         var loaded = Load();
         StandIn.EndScene();
+        StandIn.Seed(1);
         return loaded;
     }
 }
