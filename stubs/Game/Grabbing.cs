@@ -82,6 +82,7 @@ public class PhysGrabObject : MonoBehaviour
     public List<PhysGrabber> playerGrabbing = new();
     public float timerAlterMass, alterMassValue, timerAlterDrag, alterDragValue, timerAlterAngularDrag, alterAngularDragValue;
     internal float enemyInteractTimer; // stand-in only
+    internal int value; // stand-in only: a valuable's worth
     Rigidbody body;
     float massOriginal, dragOriginal, angularDragOriginal;
 
@@ -141,12 +142,22 @@ public class PhysGrabCart : MonoBehaviour
 
     void Awake() => grabObject = GetComponent<PhysGrabObject>();
 
-    // Each physics step: a cart that a player pulls is active; the others turn off.
+    // Each physics step: the cart counts the valuables inside its tub and their worth; a cart that a player pulls is
+    // active; the others turn off.
     [MethodImpl(MethodImplOptions.NoInlining)]
     void FixedUpdate()
     {
-        itemsInCart.RemoveAll(item => !item);
+        var body = GetComponent<Rigidbody>();
+        var parts = body ? body.Colliders.Select(c => c.bounds).ToArray() : new Bounds[0];
+        itemsInCart.Clear();
+        if (parts.Length > 0)
+        {
+            var tub = parts.Aggregate((all, part) => { all.Encapsulate(part); return all; });
+            itemsInCart.AddRange(FindObjectsOfType<PhysGrabObject>().Where(item => item != grabObject && item.value > 0
+                && tub.Intersects(new Bounds(item.transform.position, Vector3.zero))));
+        }
         itemsInCartCount = itemsInCart.Count;
+        haulCurrent = itemsInCart.Sum(item => item.value);
         cartBeingPulled = grabObject && grabObject.playerGrabbing.Any(grabber => grabber && grabber.playerAvatar);
         if (cartBeingPulled) cartActive = true;
         AutoTurnOff();
