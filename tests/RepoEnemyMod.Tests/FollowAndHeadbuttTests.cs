@@ -41,7 +41,7 @@ public class FollowAndHeadbuttTests
     }
 
     /// <summary>Steps frames with the player turned towards (or away from) Echo until `done` or the time runs out.</summary>
-    static void Run(EchoController echo, PlayerAvatar player, bool towards, float seconds, Func<bool> done = null, Action frame = null)
+    internal static void Run(EchoController echo, PlayerAvatar player, bool towards, float seconds, Func<bool> done = null, Action frame = null)
     {
         for (float end = Time.time + seconds; Time.time < end && (done == null || !done());)
         {
