@@ -2,7 +2,7 @@ using System;
 using RepoEnemyMod;
 using UnityEngine;
 using Xunit;
-using static RepoEnemyMod.Tests.FollowAndHeadbuttTests;
+using static RepoEnemyMod.Tests.PluginHost;
 using Stage = RepoEnemyMod.CartMischiefCycle.Stage;
 
 namespace RepoEnemyMod.Tests;
@@ -12,23 +12,13 @@ public class CartTheftTests
     [Fact]
     public void J10_EchoHelpsWithAnUnattendedLoadedCartThenStealsItUntilAPlayerGrabsIt()
     {
-        PluginHost.Fresh();
-        StandInGame.GenerateLevel(levelsCompleted: 0, rooms: 2);
-        StandInGame.MakeMultiplayer();
-        var host = StandInGame.AddPlayer(StandInGame.RoomCenter(1), Vector3.forward);
-        StandIn.RunSeconds(1.1f);
-        StandIn.PressKey(KeyCode.F3);
-        StandIn.Step();
-        var echo = UnityEngine.Object.FindObjectsOfType<EchoController>()[0];
+        // The copied host waits in a closet in the truck; a friend keeps an eye on Echo in room 1.
+        var (echo, host, friend) = EchoWithFriend(StandInGame.RoomCenter(1) + new Vector3(-3f, 0f, -3f), rooms: 2);
         var theft = echo.GetComponent<EchoCartTheft>();
         var beam = echo.GetComponent<EchoCartBeam>();
-        StandIn.Step();
-        // The copied host waits in a closet in the truck; a friend keeps an eye on Echo in room 1.
-        host.transform.SetPositionAndRotation(new Vector3(4f, 0f, -4f), Quaternion.LookRotation(-Vector3.forward));
+        host.transform.rotation = Quaternion.LookRotation(-Vector3.forward);
         StandInGame.AddWall(new Vector3(3.5f, 1.5f, -3f), new Vector3(3f, 3f, 0.2f));
         StandInGame.AddWall(new Vector3(2f, 1.5f, -4f), new Vector3(0.2f, 3f, 2f));
-        var friend = StandInGame.AddPlayer(StandInGame.RoomCenter(1) + new Vector3(-3f, 0f, -3f), Vector3.forward, local: false, name: "Friend");
-        friend.photonView.Owner.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { [EchoPeers.Key] = EnemyMod.PluginVersion });
         Assert.Equal("No reachable loaded, unattended cart nearby. Put valuables in a cart outside the truck.", theft.TestStart());
 
         // A loaded cart by the west wall of room 1, its handle towards the middle. Switched off, the mischief does not

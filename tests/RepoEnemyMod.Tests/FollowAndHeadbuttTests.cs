@@ -5,58 +5,17 @@ using RepoEnemyMod;
 using UnityEngine;
 using UnityEngine.AI;
 using Xunit;
+using static RepoEnemyMod.Tests.PluginHost;
 using Stage = RepoEnemyMod.HeadbuttCycle.Stage;
 
 namespace RepoEnemyMod.Tests;
 
 public class FollowAndHeadbuttTests
 {
-    static readonly Vector3 TruckCorner = new(4f, 0f, -4f);
-
-    static EchoController PressF3()
-    {
-        StandIn.RunSeconds(1.1f);
-        StandIn.PressKey(KeyCode.F3);
-        StandIn.Step();
-        return UnityEngine.Object.FindObjectsOfType<EchoController>().Single();
-    }
-
-    /// <summary>
-    /// A room with the host alone in room 1: F3 brings Echo, which copies the host. The host then walks back to
-    /// the truck (out of Echo's rooms, so its sight never counts) and a second player joins at `at`.
-    /// </summary>
-    static (EchoController Echo, PlayerAvatar Other) EchoWithGroup(Vector3 at)
-    {
-        PluginHost.Fresh();
-        StandInGame.GenerateLevel(levelsCompleted: 0, rooms: 2);
-        StandInGame.MakeMultiplayer();
-        var host = StandInGame.AddPlayer(StandInGame.RoomCenter(1), Vector3.forward);
-        var echo = PressF3();
-        StandIn.Step();
-        Assert.Equal(host.photonView.ViewID, echo.CopiedPlayerViewId);
-        host.transform.position = TruckCorner;
-        var other = StandInGame.AddPlayer(at, Vector3.forward, local: false, name: "Friend");
-        other.photonView.Owner.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { [EchoPeers.Key] = EnemyMod.PluginVersion });
-        return (echo, other);
-    }
-
-    /// <summary>Steps frames with the player turned towards (or away from) Echo until `done` or the time runs out.</summary>
-    internal static void Run(EchoController echo, PlayerAvatar player, bool towards, float seconds, Func<bool> done = null, Action frame = null)
-    {
-        for (float end = Time.time + seconds; Time.time < end && (done == null || !done());)
-        {
-            var look = echo.transform.position - player.transform.position;
-            look.y = 0f;
-            if (look.sqrMagnitude > 0.01f) player.transform.rotation = Quaternion.LookRotation(towards ? look : -look);
-            StandIn.Step();
-            frame?.Invoke();
-        }
-    }
-
     [Fact]
     public void J7_AWatchingPlayerIsNeverAttackedWhileEchoWalksBetweenPointsNearTheGroup()
     {
-        var (echo, watcher) = EchoWithGroup(StandInGame.RoomCenter(1) + new Vector3(-3f, 0f, 3f));
+        var (echo, _, watcher) = EchoWithFriend(StandInGame.RoomCenter(1) + new Vector3(-3f, 0f, 3f), rooms: 2);
         var stops = new List<Vector3>();
         Vector3 last = echo.transform.position;
         float walked = 0f, fastest = 0f, sampledAt = Time.time;
@@ -83,7 +42,7 @@ public class FollowAndHeadbuttTests
     [Fact]
     public void J8_EchoLinesUpBehindAnUnwatchedPlayerSprintsDivesKnocksThemDownAndFlees()
     {
-        var (echo, target) = EchoWithGroup(StandInGame.RoomCenter(1));
+        var (echo, _, target) = EchoWithFriend(StandInGame.RoomCenter(1), rooms: 2);
         var stages = new List<Stage> { echo.Behaviour };
         void Record() { if (echo.Behaviour != stages[^1]) stages.Add(echo.Behaviour); }
         Run(echo, target, towards: false, 120f, () => echo.SuccessfulHeadbutts > 0, Record);
@@ -121,7 +80,7 @@ public class FollowAndHeadbuttTests
     [Fact]
     public void J8_WithAPitTwoMetresFromThePlayerTheRunUpAimsThemIntoIt()
     {
-        var (echo, target) = EchoWithGroup(StandInGame.RoomCenter(1));
+        var (echo, _, target) = EchoWithFriend(StandInGame.RoomCenter(1), rooms: 2);
         StandInGame.AddPit(StandInGame.RoomCenter(1) + new Vector3(3.25f, 0f, 0f), new Vector2(2.5f, 8f));
         // Watched, Echo takes no opening of its own; the test command starts the cycle.
         Run(echo, target, towards: true, 6f);

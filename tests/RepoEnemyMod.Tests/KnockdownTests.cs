@@ -1,39 +1,14 @@
-using System;
 using System.Linq;
-using ExitGames.Client.Photon;
 using UnityEngine;
 using UnityEngine.AI;
 using Xunit;
+using static RepoEnemyMod.Tests.PluginHost;
 using Object = UnityEngine.Object;
 
 namespace RepoEnemyMod.Tests;
 
 public class KnockdownTests
 {
-    /// <summary>
-    /// Three rooms; F3 brings Echo 4 m ahead of the host in room 1, and it copies the host, who then waits in the
-    /// truck (out of sight, so Echo never flees from them). A friend joins at `at` and does what the test needs.
-    /// </summary>
-    static (EchoController Echo, PlayerAvatar Friend) EchoAndFriend(Vector3 at)
-    {
-        PluginHost.Fresh();
-        StandInGame.GenerateLevel(levelsCompleted: 0, rooms: 3);
-        StandInGame.MakeMultiplayer();
-        var host = StandInGame.AddPlayer(StandInGame.RoomCenter(1), Vector3.forward);
-        StandIn.RunSeconds(1.1f);
-        StandIn.PressKey(KeyCode.F3);
-        StandIn.Step(2);
-        host.transform.position = new Vector3(4f, 0f, -4f);
-        var friend = StandInGame.AddPlayer(at, Vector3.forward, local: false, name: "Friend");
-        friend.photonView.Owner.SetCustomProperties(new Hashtable { [EchoPeers.Key] = EnemyMod.PluginVersion });
-        return (Object.FindObjectsOfType<EchoController>().Single(), friend);
-    }
-
-    static void StepUntil(Func<bool> done, float seconds)
-    {
-        for (float end = Time.time + seconds; Time.time < end && !done();) StandIn.Step();
-    }
-
     static void StandsOnTheFloor(EchoMotor motor)
     {
         StepUntil(() => !motor.IsTumbling, 8f);
@@ -45,7 +20,7 @@ public class KnockdownTests
     [Fact]
     public void J11_QsThrownObjectsAndAFloaterKnockEchoDownAndHurtsFlashAndSound()
     {
-        var (echo, friend) = EchoAndFriend(StandInGame.RoomCenter(1));
+        var (echo, _, friend) = EchoWithFriend(StandInGame.RoomCenter(1), rooms: 3);
         var motor = echo.GetComponent<EchoMotor>();
         var health = echo.GetComponent<EnemyHealth>();
         var feedback = echo.GetComponent<EchoDamageFeedback>();
@@ -92,7 +67,7 @@ public class KnockdownTests
     [Fact]
     public void J12_AFriendCarriesTumblingEchoAndHoldingItsHealthPointGivesItTenHealth()
     {
-        var (echo, friend) = EchoAndFriend(StandInGame.RoomCenter(1));
+        var (echo, _, friend) = EchoWithFriend(StandInGame.RoomCenter(1), rooms: 3);
         var motor = echo.GetComponent<EchoMotor>();
         var health = echo.GetComponent<EnemyHealth>();
         var carry = echo.GetComponent<EchoTumbleGrab>();
@@ -138,7 +113,7 @@ public class KnockdownTests
     [Fact]
     public void J13_EchoSwingsOpenAClosedDoorInItsWayAndPasses()
     {
-        var (echo, friend) = EchoAndFriend(StandInGame.RoomCenter(2));
+        var (echo, _, friend) = EchoWithFriend(StandInGame.RoomCenter(2), rooms: 3);
         var door = StandInGame.AddDoor(1).GetComponent<HingeJoint>();
         Assert.True(echo.transform.position.z < 15f);
         // Echo follows the friend, who watches it, into the next room through the doorway the door closes.

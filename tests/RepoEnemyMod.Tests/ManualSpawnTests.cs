@@ -4,19 +4,12 @@ using Photon.Pun;
 using RepoEnemyMod;
 using UnityEngine;
 using Xunit;
+using static RepoEnemyMod.Tests.PluginHost;
 
 namespace RepoEnemyMod.Tests;
 
 public class ManualSpawnTests
 {
-    /// <summary>Presses F3 once the one-second cooldown of an earlier press has passed.</summary>
-    static void PressF3()
-    {
-        StandIn.RunSeconds(1.1f);
-        StandIn.PressKey(KeyCode.F3);
-        StandIn.Step();
-    }
-
     static bool Shows(string text) => StandIn.ScreenText.Contains(text);
 
     [Fact]

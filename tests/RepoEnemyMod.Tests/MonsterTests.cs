@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using ExitGames.Client.Photon;
 using RepoEnemyMod;
 using UnityEngine;
 using UnityEngine.AI;
@@ -12,36 +11,18 @@ namespace RepoEnemyMod.Tests;
 public class MonsterTests
 {
     /// <summary>
-    /// Three rooms in a row. F3 brings Echo, which copies the host; the host then waits in the truck and a friend
-    /// stands in room 1, so Echo keeps company with the friend, who watches it (no opening for a headbutt).
+    /// Three rooms in a row: Echo copies the host, who then waits in the truck; a friend stands in room 1, so Echo
+    /// keeps company with the friend, who watches it (no opening for a headbutt).
     /// </summary>
     static (EchoController Echo, PlayerAvatar Friend) EchoWithFriend()
     {
-        PluginHost.Fresh();
-        StandIn.Seed(14);
-        StandInGame.GenerateLevel(levelsCompleted: 0, rooms: 3);
-        StandInGame.MakeMultiplayer();
-        var host = StandInGame.AddPlayer(StandInGame.RoomCenter(1), Vector3.forward);
-        StandIn.RunSeconds(1.1f);
-        StandIn.PressKey(KeyCode.F3);
-        StandIn.Step(2);
-        host.transform.position = new Vector3(4f, 0f, -4f);
-        var friend = StandInGame.AddPlayer(StandInGame.RoomCenter(1) + new Vector3(-2f, 0f, 0f), Vector3.forward, local: false, name: "Friend");
-        friend.photonView.Owner.SetCustomProperties(new Hashtable { [EchoPeers.Key] = EnemyMod.PluginVersion });
-        return (UnityEngine.Object.FindObjectsOfType<EchoController>().Single(), friend);
+        var (echo, _, friend) = PluginHost.EchoWithFriend(StandInGame.RoomCenter(1) + new Vector3(-2f, 0f, 0f), rooms: 3);
+        return (echo, friend);
     }
 
     /// <summary>Steps frames with the friend turned towards Echo until `done` or the time runs out.</summary>
-    static void Run(EchoController echo, PlayerAvatar friend, float seconds, Func<bool> done = null)
-    {
-        for (float end = Time.time + seconds; Time.time < end && (done == null || !done());)
-        {
-            var look = echo.transform.position - friend.transform.position;
-            look.y = 0f;
-            if (look.sqrMagnitude > 0.01f) friend.transform.rotation = Quaternion.LookRotation(look);
-            StandIn.Step();
-        }
-    }
+    static void Run(EchoController echo, PlayerAvatar friend, float seconds, Func<bool> done = null) =>
+        PluginHost.Run(echo, friend, towards: true, seconds, done);
 
     /// <summary>The first floor point `distance` from `from` (turning from +x in 15 degree steps) in plain view of it.</summary>
     static Vector3 SpotInSight(Vector3 from, float distance) => Enumerable.Range(0, 24)

@@ -9,13 +9,6 @@ namespace RepoEnemyMod.Tests;
 
 public class NetworkSyncTests
 {
-    /// <summary>Steps frames until the condition holds (at most 30 simulated seconds).</summary>
-    static void StepUntil(System.Func<bool> done)
-    {
-        for (int frame = 0; frame < 30 * 60 && !done(); frame++) StandIn.Step();
-        Assert.True(done());
-    }
-
     [Fact]
     public void ClientEchoTakesOnlyTheMastersStreamAndBait()
     {
@@ -31,13 +24,13 @@ public class NetworkSyncTests
         var hostEcho = Object.FindObjectsOfType<EchoController>().Single();
         local.isCrouching = other.isCrouching = true;
         hostEcho.GetComponent<EnemyHealth>().Hurt(15, Vector3.forward);
-        StepUntil(() => hostEcho.IsCrouching && hostEcho.Behaviour == HeadbuttCycle.Stage.Following);
+        Assert.True(PluginHost.StepUntil(() => hostEcho.IsCrouching && hostEcho.Behaviour == HeadbuttCycle.Stage.Following, 30f));
         var hostView = hostEcho.GetComponent<PhotonView>();
         object[] following = hostView.StandInSerialize();
         var (disguise, tell) = (hostEcho.CopiedPlayerViewId, hostEcho.GetComponent<EchoAppearance>().CosmeticResourcePath);
         local.isCrouching = other.isCrouching = false;
         hostEcho.TestAttack();
-        StepUntil(() => hostEcho.Behaviour != HeadbuttCycle.Stage.Following && hostEcho.Expression != 0 && !hostEcho.IsCrouching);
+        Assert.True(PluginHost.StepUntil(() => hostEcho.Behaviour != HeadbuttCycle.Stage.Following && hostEcho.Expression != 0 && !hostEcho.IsCrouching, 30f));
         var (stage, expression) = (hostEcho.Behaviour, hostEcho.Expression);
         object[] attacking = hostView.StandInSerialize();
 

@@ -24,11 +24,9 @@ public class VoiceTests
 
     static (EchoController Echo, AudioSource Voice) SpawnEcho()
     {
-        StandIn.RunSeconds(1.1f);
-        StandIn.PressKey(KeyCode.F3);
+        var echo = PluginHost.PressF3();
         // Spawned on the first frame, Echo takes its disguise on the next.
-        StandIn.Step(2);
-        var echo = UnityEngine.Object.FindObjectsOfType<EchoController>().Single();
+        StandIn.Step();
         return (echo, echo.GetComponentInChildren<AudioSource>());
     }
 
