@@ -166,7 +166,7 @@ namespace RepoEnemyMod {
 				var agent = enemy.GetComponent<EnemyNavMeshAgent>(); agent.Warp(body.transform.position); agent.ResetPath();
 				// Blends 60% toward straight up, giving an arcing leap aimed at the point; the
 				// impulse is 40 along it plus a forward spin.
-				var direction = Vector3.Lerp(point - body.transform.position, Vector3.up, 0.6f).normalized;
+				var direction = Vector3.Lerp((point - body.transform.position).normalized, Vector3.up, 0.6f).normalized;
 				PhysicsBody(body).AddForce(direction * 40f, ForceMode.Impulse); PhysicsBody(body).AddTorque(body.transform.right * 8f, ForceMode.Impulse);
 			}
 		}

@@ -61,6 +61,7 @@ public sealed class EchoAppearance : MonoBehaviour
     private float flashUntil;
     private float speed;
     private Animator animator;
+    private bool animatorBound;
     private Transform rightArm;
     private Transform leftArm;
     private Vector3 baseArmPose;
@@ -251,6 +252,7 @@ public sealed class EchoAppearance : MonoBehaviour
             // Rebind only works on an active hierarchy; an inactive copy gets bound when it is
             // first posed.
             if (visualRoot.activeInHierarchy) { animator.Rebind(); animator.Update(0); }
+            animatorBound = visualRoot.activeInHierarchy;
             return true;
         }
         catch (Exception exception)
@@ -341,6 +343,7 @@ public sealed class EchoAppearance : MonoBehaviour
         owner.localPosition = Vector3.zero; owner.localRotation = Quaternion.identity;
         if (animator && owner.gameObject.activeInHierarchy)
         {
+            if (!animatorBound) { animator.Rebind(); animatorBound = true; }
             var down = fallen || motion == HeadbuttCycle.Stage.Diving;
             flashlightVisible = Flashlight != null && DisguiseSelection.ShowFlashlight(
                 GameDirector.instance && GameDirector.instance.currentState == GameDirector.gameState.Main && LevelGenerator.Instance && LevelGenerator.Instance.Generated,

@@ -305,7 +305,7 @@ namespace RepoEnemyMod
         private bool PickTheftRoute(PlayerAvatar companion)
         {
             float best = float.NegativeInfinity; bool found = false, hazard = false;
-            var awayFromCompanion = transform.position - body.position; awayFromCompanion.y = 0f; awayFromCompanion.Normalize();
+            var awayFromCompanion = transform.position - companion.transform.position; awayFromCompanion.y = 0f; awayFromCompanion.Normalize();
             foreach (float distance in new[] { 2f, 3.5f, 5f, 8f })
                 for (int i = 0; i < 12; i++)
                 {

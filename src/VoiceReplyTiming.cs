@@ -94,7 +94,7 @@ internal sealed class VoiceReplyTiming
             }
         }
         // Any fresh other speaker takes priority over the cloned speaker.
-        if (otherAge != uint.MaxValue) selected = otherSelected;
+        if (otherAge != uint.MaxValue) { selected = otherSelected; selectedAge = otherAge; }
         // Each speech sequence gets at most one reply.
         if (!hasSelected || selected.Sequence == consumedSequence) return false;
 

@@ -92,6 +92,13 @@ public class MonsterTests
             // The floater's attack takes no point.
             if (monster is EnemyFloater floater) Assert.Equal(EnemyFloater.State.Attack, floater.currentState);
             else Assert.True(Facing(monster, spot) > 0.95f, $"{monster.GetType().Name} faces {Facing(monster, spot)}");
+            if (monster is EnemyTumbler tumbler)
+            {
+                // The tumbler's leap at the spot arcs steeply: it rises faster than it travels.
+                var leap = tumbler.GetComponent<Enemy>().Rigidbody.rb;
+                Run(echo, friend, 1.5f, () => leap.velocity.y > 1f);
+                Assert.True(leap.velocity.y > new Vector3(leap.velocity.x, 0f, leap.velocity.z).magnitude, $"leap {leap.velocity}");
+            }
             if (monster is not EnemyRobe robe) continue;
             // The robe keeps facing the spot through its charge and strike, then goes back to Idle and stays there.
             Assert.Equal(EnemyRobe.State.ChargeV3, robe.currentState);

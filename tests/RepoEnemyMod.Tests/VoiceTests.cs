@@ -219,6 +219,11 @@ public class VoiceTests
         heard[0] = new VoiceSpeechActivity(5, 5, 44_000, false);
         Assert.False(Reply(45_250));
         Assert.True(Reply(45_300));
+        // Another speaker's own quiet counts, however fresh the copied speaker's speech is.
+        heard[0] = new VoiceSpeechActivity(5, 6, 60_000, false);
+        heard[1] = new VoiceSpeechActivity(7, 7, 59_600, false);
+        Assert.True(timing.TryConsume(5, heard, 2, 60_300, true, false, out cue));
+        Assert.Equal((7, 700), (cue.HeardSpeakerViewId, cue.QuietMilliseconds));
 
         // A shorter suppression never cuts a longer one short.
         timing.Reset();
