@@ -78,7 +78,7 @@ public sealed class EchoAppearance : MonoBehaviour
     private float motionPhase;
     private bool talking;
     private bool wasSprinting;
-    private bool wasDiving;
+    private bool wasDown;
     private EchoPlayerMotion playerMotion;
     private Vector3 velocity;
     private Vector3 lookPoint;
@@ -364,9 +364,9 @@ public sealed class EchoAppearance : MonoBehaviour
             // The impulse triggers fire only on the frame the state begins, not every frame it
             // lasts.
             if (sprint && !wasSprinting) animator.SetTrigger("SprintingImpulse");
-            if (down && !wasDiving) animator.SetTrigger("TumblingImpulse");
+            if (down && !wasDown) animator.SetTrigger("TumblingImpulse");
             wasSprinting = sprint;
-            wasDiving = down;
+            wasDown = down;
             // Tumbling plays at half speed clamped to 0.5..1.25; sprint scales by speed/5, clamped
             // 0.7..1.5, so 5 units/s plays at 1x.
             animator.speed = down ? Mathf.Clamp(speed * .5f, .5f, 1.25f) : sprint ? Mathf.Clamp(speed / 5, .7f, 1.5f) : 1;
@@ -872,7 +872,7 @@ public sealed class EchoAppearance : MonoBehaviour
         if (visualRoot) { visualRoot.SetActive(false); Release(visualRoot); }
         foreach (var material in materials.Values) Release(material);
         materials.Clear(); transforms.Clear(); bones.Clear(); locomotionPoses.Clear(); accessoryPoses.Clear(); accessoryActive.Clear(); renderers.Clear(); materialSlots.Clear(); propertyBlock = null;
-        visualRoot = null; sourceVisuals = sourceMeshRoot = head = healthHide = null; healthHideCurve = null; healthHideLerp = 0; HealthGrabTarget = null; flashUntil = 0; NameAnchor = null; GripOrigin = null; gripPose = 0; gripping = false; animator = null; wasSprinting = wasDiving = talking = false; rightArm = leftArm = null; playerMotion = null; removedCosmetic = replacementSource = null; CosmeticDifference = ""; face = null; poseConditions.Clear(); crouching = false; expression = 0; ownFlatBody = ownFlatHead = null; forceFlatHead = forceFlatBody = false; CosmeticResourcePath = ""; CosmeticSlot = -1; CosmeticChanges = 0; removedCosmeticMeshes.Clear(); fallen = false; velocity = lookPoint = Vector3.zero; speech = null; avatarScale = Vector3.one; speed = 0;
+        visualRoot = null; sourceVisuals = sourceMeshRoot = head = healthHide = null; healthHideCurve = null; healthHideLerp = 0; HealthGrabTarget = null; flashUntil = 0; NameAnchor = null; GripOrigin = null; gripPose = 0; gripping = false; animator = null; wasSprinting = wasDown = talking = false; rightArm = leftArm = null; playerMotion = null; removedCosmetic = replacementSource = null; CosmeticDifference = ""; face = null; poseConditions.Clear(); crouching = false; expression = 0; ownFlatBody = ownFlatHead = null; forceFlatHead = forceFlatBody = false; CosmeticResourcePath = ""; CosmeticSlot = -1; CosmeticChanges = 0; removedCosmeticMeshes.Clear(); fallen = false; velocity = lookPoint = Vector3.zero; speech = null; avatarScale = Vector3.one; speed = 0;
     }
     private static void Release(UnityEngine.Object owned)
     {

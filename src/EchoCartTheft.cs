@@ -227,14 +227,14 @@ namespace RepoEnemyMod
             { Release("grip out of reach or behind solid obstruction"); return false; }
             bool watched = SemiFunc.PlayerGetList().Any(p => p && !Disabled(p)
                 && (brain.PlayerWatching(p, cart.transform.position) || brain.PlayerWatching(p, transform.position)));
-            var stage = Stage;
+            var previousStage = Stage;
             // The prior stage is saved so the theft route is picked only on the tick the cycle
             // first enters stealing.
             cycle.Step(Time.deltaTime, Loaded, forced || !watched, false);
             if (Stage == CartMischiefCycle.Stage.Idle) { Release(); return false; }
             // With no lane wide enough for the cart, the theft is dropped instead of stealing
             // blind.
-            if (Stage == CartMischiefCycle.Stage.Stealing && stage != Stage)
+            if (Stage == CartMischiefCycle.Stage.Stealing && previousStage != Stage)
             {
                 if (!PickTheftRoute(companion))
                 {

@@ -411,10 +411,10 @@ public sealed class EchoController : MonoBehaviour, IPunObservable {
                 // Checks 16 directions 22.5 degrees apart for a push that sends the victim into a
                 // measured hazard, keeping the best-scoring reachable start 3.5 units back.
                 for (int c = 0; c < 16; c++) {
-                    Vector3 sideA = Quaternion.Euler(0, c * 22.5f, 0) * approach;
-                    EchoHazards.Push point = EchoHazards.Evaluate(target.transform.position, sideA, 3.25f);
+                    Vector3 pushDirection = Quaternion.Euler(0, c * 22.5f, 0) * approach;
+                    EchoHazards.Push point = EchoHazards.Evaluate(target.transform.position, pushDirection, 3.25f);
                     if (point.Score <= 0 || !PickReachable(
-                            target.transform.position - sideA * (3.25f + 0.25f), out var runUp)
+                            target.transform.position - pushDirection * (3.25f + 0.25f), out var runUp)
                         || PlanarDistance(runUp, target.transform.position) < 2.5f || !motor.Clear(runUp, target.transform.position, target))
                         continue;
                     // Hazard score minus 0.01 per unit of walk, so nearer starts win ties.
@@ -563,8 +563,8 @@ public sealed class EchoController : MonoBehaviour, IPunObservable {
         var players = SemiFunc.PlayerGetList().Where(Valid).ToArray();
         // During the avoidance window the copied original is left out unless they are the only
         // player.
-        var hunters = Time.time < avoidOriginalUntil ? players.Where(p => p.photonView.ViewID != disguiseId).ToArray() : players;
-        var nearest = (hunters.Length > 0 ? hunters : players).OrderBy(p => (p.transform.position - transform.position).sqrMagnitude).FirstOrDefault();
+        var candidates = Time.time < avoidOriginalUntil ? players.Where(p => p.photonView.ViewID != disguiseId).ToArray() : players;
+        var nearest = (candidates.Length > 0 ? candidates : players).OrderBy(p => (p.transform.position - transform.position).sqrMagnitude).FirstOrDefault();
         if (!Valid(target) || (cycle.Current == HeadbuttCycle.Stage.Following && nearest &&
             ((Time.time < avoidOriginalUntil && target.photonView.ViewID == disguiseId && nearest.photonView.ViewID != disguiseId) ||
             PlanarDistance(nearest.transform.position, transform.position) + 3 < PlanarDistance(target.transform.position, transform.position)))) {

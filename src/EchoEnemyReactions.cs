@@ -96,10 +96,10 @@ public sealed class EchoEnemyReactions : MonoBehaviour
         // attacks are decided there.
         if(!Ready||Time.time<scanAt||!Alive(enemy))return;scanAt=Time.time+.25f;
         if(!EnemyDirector.instance||!motor||!capsule||!capsule.enabled)return;
-        bool quietStroke=GetComponent<EchoMonsterTactics>()?.Quiet==true;
-        // A quiet stroke raises the moving threshold from 0.6 to 2 and silences talking, so only
+        bool quiet=GetComponent<EchoMonsterTactics>()?.Quiet==true;
+        // Quiet tactics raise the moving threshold from 0.6 to 2 and silence talking, so only
         // fast movement is heard.
-        bool moving=motor.Speed>(quietStroke?2:.6f),talking=!quietStroke&&voice&&voice.isPlaying;
+        bool moving=motor.Speed>(quiet?2:.6f),talking=!quiet&&voice&&voice.isPlaying;
         foreach(var parent in EnemyDirector.instance.enemiesSpawned){
             if(!parent||!Spawned(parent))continue;
             var other=ParentEnemy(parent);

@@ -37,9 +37,9 @@ public sealed class EchoFlashlight : IDisposable
         {
             return null;
         }
-        MeshFilter sourceMesh = reference.mesh.GetComponent<MeshFilter>();
+        MeshFilter sourceFilter = reference.mesh.GetComponent<MeshFilter>();
         // Only spot lights are mirrored, since the copy always creates a spot light.
-        if (!sourceMesh || !sourceMesh.sharedMesh || reference.spotlight.type != LightType.Spot) return null;
+        if (!sourceFilter || !sourceFilter.sharedMesh || reference.spotlight.type != LightType.Spot) return null;
 
         GameObject container = null;
         try
@@ -49,25 +49,25 @@ public sealed class EchoFlashlight : IDisposable
             // once at the end so creation cannot front-run configuration.
             container.SetActive(false);
             container.layer = visualRoot.gameObject.layer;
-            Transform container_ = container.transform;
-            container_.SetParent(handTarget, false);
+            Transform containerTransform = container.transform;
+            containerTransform.SetParent(handTarget, false);
 
             GameObject meshObject = new GameObject("Stock flashlight mesh") { layer = container.layer };
-            Transform mesh_ = meshObject.transform;
-            mesh_.SetParent(container_, false);
+            Transform meshTransform = meshObject.transform;
+            meshTransform.SetParent(containerTransform, false);
             // Mesh and light offsets are taken relative to the reference root, so they keep the
             // stock layout under the hand.
-            mesh_.localPosition = reference.transform.InverseTransformPoint(reference.mesh.transform.position);
-            mesh_.localRotation = Quaternion.Inverse(reference.transform.rotation) * reference.mesh.transform.rotation;
+            meshTransform.localPosition = reference.transform.InverseTransformPoint(reference.mesh.transform.position);
+            meshTransform.localRotation = Quaternion.Inverse(reference.transform.rotation) * reference.mesh.transform.rotation;
             Vector3 sourceScale = reference.transform.lossyScale, meshScale = reference.mesh.transform.lossyScale;
             // Scale is the mesh's world scale divided by the root's. Example: mesh 0.5 under a
             // root of 2 gives 0.25; a near-zero root axis falls back to 1.
-            mesh_.localScale = new Vector3(Ratio(meshScale.x, sourceScale.x), Ratio(meshScale.y, sourceScale.y), Ratio(meshScale.z, sourceScale.z));
+            meshTransform.localScale = new Vector3(Ratio(meshScale.x, sourceScale.x), Ratio(meshScale.y, sourceScale.y), Ratio(meshScale.z, sourceScale.z));
 
             MeshFilter meshFilter = meshObject.AddComponent<MeshFilter>();
             // The shared mesh and materials are referenced rather than copied, so Dispose destroys
             // only the created objects.
-            meshFilter.sharedMesh = sourceMesh.sharedMesh;
+            meshFilter.sharedMesh = sourceFilter.sharedMesh;
             MeshRenderer renderer = meshObject.AddComponent<MeshRenderer>();
             renderer.sharedMaterials = reference.mesh.sharedMaterials;
             renderer.shadowCastingMode = ShadowCastingMode.On;
@@ -76,7 +76,7 @@ public sealed class EchoFlashlight : IDisposable
             renderer.reflectionProbeUsage = reference.mesh.reflectionProbeUsage;
 
             GameObject spotlightObject = new GameObject("Echo flashlight spotlight") { layer = container.layer };
-            spotlightObject.transform.SetParent(container_, false);
+            spotlightObject.transform.SetParent(containerTransform, false);
             spotlightObject.transform.localPosition = reference.transform.InverseTransformPoint(reference.spotlight.transform.position);
             Light light = spotlightObject.AddComponent<Light>();
             Light source = reference.spotlight;
@@ -99,7 +99,7 @@ public sealed class EchoFlashlight : IDisposable
             // The light starts off, and only Tick turns it on.
             light.enabled = false;
 
-            return new EchoFlashlight(container_, handTarget, renderer, sourceMesh.sharedMesh, light);
+            return new EchoFlashlight(containerTransform, handTarget, renderer, sourceFilter.sharedMesh, light);
         }
         catch (Exception exception)
         {

@@ -47,17 +47,17 @@ public sealed class EchoHealthGrab : MonoBehaviour
         // point.
         if (!available) { Release(); return; }
         if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
-        PhysGrabber[] holder = grab.playerGrabbing.Where(p =>
+        PhysGrabber[] holders = grab.playerGrabbing.Where(p =>
             p && p.playerAvatar && p.grabbed && Grabbed(p) == grab &&
             Vector3.Distance(p.playerAvatar.transform.position, transform.position) <= 3.5f).ToArray();
-        if (holder.Length == 0) { heldFor = 0f; return; }
+        if (holders.Length == 0) { heldFor = 0f; return; }
 
         heldFor += Time.deltaTime;
         // Transfers happen at most once per second of continuous holding; when nobody is holding,
         // the timer resets.
         if (heldFor < 1f) return;
         heldFor = 0f;
-        foreach (PhysGrabber grabber in holder)
+        foreach (PhysGrabber grabber in holders)
         {
             PlayerAvatar donor = grabber.playerAvatar;
             // A donor must have more than 10 health left; the Echo is healed at most up to its

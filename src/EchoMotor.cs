@@ -192,7 +192,7 @@ public sealed class EchoMotor : MonoBehaviour
         bool wasStanding = !IsTumbling;
         // Lifts the body by 0.65 on the first tumble frame so the shorter centered capsule (height
         // 0.7) starts clear of the floor instead of inside it.
-        var floor = body.position + (wasStanding ? Vector3.up * 0.65f : Vector3.zero);
+        var lifted = body.position + (wasStanding ? Vector3.up * 0.65f : Vector3.zero);
         var cart = GetComponent<EchoCartTheft>();
         if (cart) cart.Release("interrupted or finished");
         // The agent is switched off so navigation cannot pull the body back while physics owns it.
@@ -214,8 +214,8 @@ public sealed class EchoMotor : MonoBehaviour
         if (tumbleGrab) tumbleGrab.RefreshAvailability();
         if (wasStanding)
         {
-            transform.position = floor;
-            body.position = floor;
+            transform.position = lifted;
+            body.position = lifted;
         }
         RecoveryStatus = "Tumbling";
         // Never shortens a tumble that is already running longer.

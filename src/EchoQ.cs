@@ -76,14 +76,14 @@ sealed class EchoPlayerMotion
         headUp = map(live.headUpTransform); headSide = map(live.headSideTransform);
         torsoUp = map(live.bodyTopUpTransform); torsoSide = map(live.bodyTopSideTransform);
         var talk = live.GetComponent<PlayerAvatarTalkAnimation>(); mouth = talk && talk.objectToRotate ? map(talk.objectToRotate.transform) : null;
-        bodySpring = ci(reference.bodySpring); leanSpring = ci(reference.leanSpring); tiltSpring = ci(reference.tiltSpring);
-        sideSpring = ci(reference.lookSideSpring); legSpring = ci(reference.legTwistSpring); upSpring = ci(reference.lookUpSpring);
+        bodySpring = DeepCopy(reference.bodySpring); leanSpring = DeepCopy(reference.leanSpring); tiltSpring = DeepCopy(reference.tiltSpring);
+        sideSpring = DeepCopy(reference.lookSideSpring); legSpring = DeepCopy(reference.legTwistSpring); upSpring = DeepCopy(reference.lookUpSpring);
     }
     /// <summary>
     /// Springs are deep-copied through JSON so this rig's spring state never moves the reference
     /// avatar's springs.
     /// </summary>
-    internal static T ci<T>(T value) where T : new() => value == null ? new T() : JsonUtility.FromJson<T>(JsonUtility.ToJson(value));
+    internal static T DeepCopy<T>(T value) where T : new() => value == null ? new T() : JsonUtility.FromJson<T>(JsonUtility.ToJson(value));
 
     internal void Apply(Transform root, Vector3 velocity, Vector3 lookPoint, bool tumble,
         bool sprint, AudioSource speech, float dt)

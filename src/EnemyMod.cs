@@ -191,17 +191,17 @@ internal static class EchoNaturalSpawnFilter
         if (eligible)
         {
             float multiplier2 = SemiFunc.RunGetDifficultyMultiplier2();
-            float multiplier1 = multiplier2 > 0f
+            float multiplier = multiplier2 > 0f
                 ? multiplier2
                 : SemiFunc.RunGetDifficultyMultiplier1();
             // With a nonzero second multiplier both the curve pair and the evaluation input switch
             // to the "_2" set; the first multiplier is used only when the second is zero or below.
             difficulty1Slots = (int)(multiplier2 > 0f
                 ? __instance.amountCurve1_2
-                : __instance.amountCurve1_1).Evaluate(multiplier1);
+                : __instance.amountCurve1_1).Evaluate(multiplier);
             difficulty2Slots = (int)(multiplier2 > 0f
                 ? __instance.amountCurve2_2
-                : __instance.amountCurve2_1).Evaluate(multiplier1);
+                : __instance.amountCurve2_1).Evaluate(multiplier);
         }
 
         // Clear all pools even when unavailable; disabling/eligibility changes must be reversible.

@@ -232,9 +232,9 @@ public sealed class SoloVoiceCapture : MonoBehaviour
             return false;
         int now = Environment.TickCount;
         // The single-element array is reused to avoid allocating on every scheduling attempt.
-        int speechBlocks = buffer.TryGetActivity(now, 0, out var speech) ? 1 : 0;
+        int heardCount = buffer.TryGetActivity(now, 0, out var speech) ? 1 : 0;
         heardActivity[0] = speech;
-        bool scheduled = replyTiming.TryConsume(0, heardActivity, speechBlocks, now,
+        bool scheduled = replyTiming.TryConsume(0, heardActivity, heardCount, now,
             buffer.CanCopy(now), playing.Count > 0, out cue);
         if (!scheduled) return false;
         // Suppression starts as soon as a reply is scheduled so the mic does not record the echo

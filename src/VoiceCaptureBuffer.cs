@@ -132,7 +132,7 @@ internal sealed class VoiceCaptureBuffer : IDisposable
             if (count % channels != 0 || count > rate * channels / 5) { ResetWork(true); return; }
             int frames = count / channels;
             double energy = 0;
-            for (int frame = 0; frame < frames; frame++){ float sampleEnergy = Mono(floats, shorts, frame); energy += sampleEnergy * sampleEnergy; }
+            for (int frame = 0; frame < frames; frame++){ float sample = Mono(floats, shorts, frame); energy += sample * sample; }
             // The mean of squared mono samples is compared, so 0.000144 is an RMS floor of 0.012.
             bool voicedFrames = frames > 0 && energy / frames >= 0.000144d;   // Current voice-activity RMS floor.
             if (voicedFrames)
@@ -298,8 +298,8 @@ internal sealed class VoiceCaptureBuffer : IDisposable
             activity = default;
             // Activity is reported for 4 seconds after the last detected speech.
             if (disposed || !hasSpeech || Age(now, lastSpeech) > 4000u) return false;
-            bool local = gate && Age(now, lastGate) <= GateLeaseMilliseconds && Age(now, lastSpeech) < IdleMilliseconds;
-            activity = new VoiceSpeechActivity(speakerViewId, speechId, lastSpeech, local);
+            bool speaking = gate && Age(now, lastGate) <= GateLeaseMilliseconds && Age(now, lastSpeech) < IdleMilliseconds;
+            activity = new VoiceSpeechActivity(speakerViewId, speechId, lastSpeech, speaking);
             return true;
         }
     }
