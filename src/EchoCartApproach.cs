@@ -55,7 +55,7 @@ internal static class EchoCartApproach
         probe.y = motor.transform.position.y;
         // Fails when no navmesh lies within 0.4 of the probe or the nearest one is on another
         // floor level.
-        if (!NavMesh.SamplePosition(probe, out var hit, 0.4f, -1) || Mathf.Abs(hit.position.y - probe.y) > 0.4f)
+        if (!NavMesh.SamplePosition(probe, out var hit, 0.4f, NavMesh.AllAreas) || Mathf.Abs(hit.position.y - probe.y) > 0.4f)
         {
             return false;
         }
@@ -103,7 +103,7 @@ internal static class EchoCartApproach
                 // Eight candidate corners and sides, each 0.65 outside the box, for walking around
                 // the cart.
                 Vector3 position = center + new Vector3(dx * (bounds.extents.x + 0.65f), 0f, dz * (bounds.extents.z + 0.65f));
-                if (NavMesh.SamplePosition(position, out var hit, 0.35f, -1))
+                if (NavMesh.SamplePosition(position, out var hit, 0.35f, NavMesh.AllAreas))
                 {
                     nodes.Add(hit.position);
                 }
@@ -111,7 +111,7 @@ internal static class EchoCartApproach
         }
         Func<Vector3, Vector3, bool> directLine = delegate(Vector3 a, Vector3 b)
         {
-            return !NavMesh.Raycast(a, b, out NavMeshHit rayHit, -1) && motor.Clear(a, b, null);
+            return !NavMesh.Raycast(a, b, out _, NavMesh.AllAreas) && motor.Clear(a, b, null);
         };
         float[,] costs = new float[nodes.Count, nodes.Count];
         for (int j = 0; j < nodes.Count; j++)

@@ -35,7 +35,7 @@ namespace RepoEnemyMod
         private EchoMotor motor; private EnemyHealth health; private NavMeshAgent agent;
         private EchoController brain; private Enemy enemy; private PhysGrabCart cart; private PhysGrabObject item;
         private Rigidbody body; private readonly CartMischiefCycle cycle = new CartMischiefCycle();
-        private float nextTry, expires, routeAt, approachAt, arrivedAt, replanAt, gripDistance = 2.6f;
+        private float nextTry, expires, routeAt, approachAt, arrivedAt, replanAt, gripDistance = CartTheftMotion.PullDistance;
         private bool forced, pulling, physicallyBlocked;
         private readonly CartTheftProgress progress = new CartTheftProgress();
         private Vector3 route, cartRoute, approach, approachCartPosition, driveDirection;
@@ -146,7 +146,7 @@ namespace RepoEnemyMod
                 cycle.Begin(); expires = Time.time + 28f;
                 Destination = approach;
                 routeAt = approachAt = arrivedAt = replanAt = 0f;
-                gripDistance = 2.6f;
+                gripDistance = CartTheftMotion.PullDistance;
                 approachCartPosition = c.transform.position;
                 physicallyBlocked = pulling = false;
                 approachCartRotation = c.transform.rotation;
@@ -333,7 +333,7 @@ namespace RepoEnemyMod
                     // The cart target sits 3.4 units past Echo's stop point when pushing toward a
                     // drop, and 2.6 units behind it when pulling; a cart target under 1.2 units
                     // from the cart body is rejected.
-                    var wanted = safe + heading * (dangerous ? 3.4f : -2.6f);
+                    var wanted = safe + heading * (dangerous ? CartTheftMotion.PushDistance : -CartTheftMotion.PullDistance);
                     var mechanicalDirection = wanted - body.position; mechanicalDirection.y = 0f;
                     if (mechanicalDirection.magnitude < 1.2f
                         || !CartRoomAhead(mechanicalDirection.normalized, mechanicalDirection.magnitude)) continue;
@@ -464,7 +464,7 @@ namespace RepoEnemyMod
         {
             ApplyHeldPhysics();
             bool stealing = Stage == CartMischiefCycle.Stage.Stealing;
-            gripDistance = Mathf.MoveTowards(gripDistance, stealing && !pulling ? 3.4f : 2.6f, Time.fixedDeltaTime * 2f);
+            gripDistance = Mathf.MoveTowards(gripDistance, stealing && !pulling ? CartTheftMotion.PushDistance : CartTheftMotion.PullDistance, Time.fixedDeltaTime * 2f);
             if (!stealing && Flat(Destination, transform.position) > 1f && Stage != CartMischiefCycle.Stage.Readying)
             {
                 var wanted = Destination - transform.position; wanted.y = 0f;
@@ -474,7 +474,7 @@ namespace RepoEnemyMod
             // hold point is ahead at gripDistance, which grows to 3.4 while pushing.
             var desired = transform.position + driveDirection * (stealing && pulling ? -gripDistance : gripDistance) - body.position;
             desired.y = 0f;
-            float maximumDriveSpeed = stealing ? 4.5f : 2f;
+            float maximumDriveSpeed = stealing ? CartTheftMotion.Speed : 2f;
             var targetVelocity = motor.Velocity; targetVelocity.y = 0f;
             if (stealing && !pulling && Flat(transform.position, route) > .6f)
                 targetVelocity = driveDirection * CartTheftMotion.LeaderPace(Flat(body.position, transform.position));
@@ -484,7 +484,7 @@ namespace RepoEnemyMod
             // Stopping distance is v²/(2·8) plus 0.2. For example, 4 units/s gives 16/16 + 0.2 =
             // 1.2 units of box-cast lookahead, so Echo brakes before the cart's body reaches a
             // wall.
-            float stoppingDistance = current.sqrMagnitude / (2f * 8f) + .2f;
+            float stoppingDistance = current.sqrMagnitude / (2f * CartTheftMotion.AccelerationLimit) + .2f;
             var travelDirection = current.sqrMagnitude > .25f ? current.normalized : springForce.normalized;
             // Blocking is tested along both the current motion and the intended push, so a cart
             // sliding sideways into a wall also counts as blocked. A cart that is fully at rest
@@ -518,8 +518,8 @@ namespace RepoEnemyMod
             // uses them.
             if (CartTheftMotion.CanRefreshOverride(MassTimer(grab), MassValue(grab), 4f))
                 grab.OverrideMass(4f, .1f);
-            if (CartTheftMotion.CanRefreshOverride(DragTimer(grab), DragValue(grab), .5f))
-                grab.OverrideDrag(.5f, .1f);
+            if (CartTheftMotion.CanRefreshOverride(DragTimer(grab), DragValue(grab), CartTheftMotion.HeldDrag))
+                grab.OverrideDrag(CartTheftMotion.HeldDrag, .1f);
             if (CartTheftMotion.CanRefreshOverride(AngularDragTimer(grab), AngularDragValue(grab), .5f))
                 grab.OverrideAngularDrag(.5f, .1f);
             dynamics.mass = MassValue(grab); dynamics.drag = DragValue(grab); dynamics.angularDrag = AngularDragValue(grab);

@@ -387,8 +387,8 @@ public sealed class EchoController : MonoBehaviour, IPunObservable {
         remoteSpeed = motor.Speed; remoteStage = cycle.Current; remoteVelocity = motor.Velocity; remoteTumble = motor.IsTumbling;
         // Phase runs 0 to 1 through Diving (0.75 s) and Recovering (0.55 s); e.g. 0.25 s left in a
         // dive gives 1 - 0.25/0.75 = 0.67.
-        remotePhase = cycle.Current == HeadbuttCycle.Stage.Diving ? 1 - cycle.Remaining / 0.75f
-            : cycle.Current == HeadbuttCycle.Stage.Recovering ? 1 - cycle.Remaining / 0.55f : 0;
+        remotePhase = cycle.Current == HeadbuttCycle.Stage.Diving ? 1 - cycle.Remaining / HeadbuttCycle.DiveSeconds
+            : cycle.Current == HeadbuttCycle.Stage.Recovering ? 1 - cycle.Remaining / HeadbuttCycle.RecoverySeconds : 0;
         UpdateAppearance(remoteSpeed, remoteStage, remotePhase);
         if (!disabled && !motor.IsTumbling && cycle.Current == HeadbuttCycle.Stage.Following && distance < 10f)
             TryCausalVoiceReply();
@@ -579,7 +579,7 @@ public sealed class EchoController : MonoBehaviour, IPunObservable {
     void FollowEscape(PlayerAvatar player) {
         bool stalled = Time.time >= escapeProgressAt;
         // A non-zero path status means the path is partial or invalid.
-        bool pathBad = agent.isPathStale || (!agent.pathPending && agent.pathStatus != 0);
+        bool pathBad = agent.isPathStale || (!agent.pathPending && agent.pathStatus != NavMeshPathStatus.PathComplete);
         bool arrived = hasFleePoint && PlanarDistance(transform.position, fleePoint) < 0.8f;
         float movedDistance = PlanarDistance(transform.position, escapeProgressPosition);
         bool needsReplan = EchoBehaviourPolicy.NeedsEscapeReplan(hasFleePoint, arrived,
@@ -697,7 +697,7 @@ public sealed class EchoController : MonoBehaviour, IPunObservable {
         // escape starts.
         if (cartTheft.EscapeWithCart(original)) return;
         cartTheft.Release("copied original spotted");
-        var previous = cycle.Current; cycle.Escape(8); EnterState(previous);
+        var previous = cycle.Current; cycle.Escape(HeadbuttCycle.FleeSeconds); EnterState(previous);
         EnemyMod.Log.LogInfo("Echo recognized by the copied original in the same room: brief retreat; disguise retained.");
     }
     bool SharesOriginalRoom(PlayerAvatar original) {

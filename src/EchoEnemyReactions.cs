@@ -94,7 +94,7 @@ public sealed class EchoEnemyReactions : MonoBehaviour
     {
         // Only the master client or single player runs the scan, because investigation targets and
         // attacks are decided there.
-        if(!Ready||Time.time<scanAt||!Alive(enemy))return;scanAt=Time.time+.25f;
+        if(!Ready||Time.time<scanAt||!Alive(enemy))return;scanAt=Time.time+EchoEnemyReactionPolicy.ScanInterval;
         if(!EnemyDirector.instance||!motor||!capsule||!capsule.enabled)return;
         bool quiet=GetComponent<EchoMonsterTactics>()?.Quiet==true;
         // Quiet tactics raise the moving threshold from 0.6 to 2 and silence talking, so only
@@ -114,11 +114,11 @@ public sealed class EchoEnemyReactions : MonoBehaviour
             Vector3 body=capsule.bounds.center;float distance=Vector3.Distance(eye,body);
             // Sight uses the enemy's own vision values, capped at 18 m, and skips the facing test
             // inside its close distance.
-            bool looking=vision&&vision.isActiveAndEnabled&&vision.VisionTransform&&VisionDisabled(vision)<=0f&&distance<=Mathf.Min(vision.VisionDistance,18)
+            bool looking=vision&&vision.isActiveAndEnabled&&vision.VisionTransform&&VisionDisabled(vision)<=0f&&distance<=Mathf.Min(vision.VisionDistance,EchoEnemyReactionPolicy.MaximumSightRange)
                 &&(distance<=vision.VisionDistanceClose||Vector3.Dot(vision.VisionTransform.forward,(body-eye).normalized)>=vision.VisionDotStanding);
             // Talking is heard at 12 m and moving at 9 m, scaled by the clamped multiplier; a
             // still, silent Echo is never heard.
-            float loudRange=talking?12:moving?9:0;loudRange*=Mathf.Clamp(investigate.rangeMultiplier,0,2);
+            float loudRange=talking?EchoEnemyReactionPolicy.VoiceNoiseRange:moving?EchoEnemyReactionPolicy.MovementNoiseRange:0;loudRange*=Mathf.Clamp(investigate.rangeMultiplier,0,2);
             float noticeRange=EchoEnemyReactionPolicy.NoticeRange(looking,loudRange,moving||talking);
             if(!EchoEnemyReactionPolicy.CanNotice(true,true,false,false,true,ClearLine(eye,body,parent.transform,transform),distance,noticeRange))continue;
             var notice=body;
@@ -131,7 +131,7 @@ public sealed class EchoEnemyReactions : MonoBehaviour
             // A melee start needs the enemy within 2.8 m horizontally and 3 m vertically; melee
             // then holds the window for 4 s, a plain cue for 1.5 s.
             bool melee=new Vector2(offset.x,offset.z).magnitude<2.8f&&Mathf.Abs(offset.y)<3&&EchoPositionAttack.TryStart(other,body);
-            if(!window.TryUse(Time.time,melee?4:1.5f))continue;
+            if(!window.TryUse(Time.time,melee?4:EchoEnemyReactionPolicy.CueCooldown))continue;
             if(melee)DirectedAttacks++;
             else if(investigate.OnlyEvent){
                 var photon=investigate.GetComponent<PhotonView>();

@@ -156,7 +156,7 @@ public sealed class EchoMonsterTactics : MonoBehaviour
                 hasCover, playerSafe, playerDistance, threatDistance) && EnsureClips())
         {
             retryAt = Time.time + 1f;
-            int count = EchoEnemyReactions.EmitBaitNoise(transform.position, 14f);
+            int count = EchoEnemyReactions.EmitBaitNoise(transform.position, EchoTacticsPolicy.NoiseRadius);
             if (count > 0)
             {
                 LastNoisePosition = transform.position;
@@ -164,7 +164,7 @@ public sealed class EchoMonsterTactics : MonoBehaviour
                 brain.BroadcastBaitSound(UnityEngine.Random.Range(0, clips.Length));
                 // A successful bait waits 22 to 28 s before the next one and keeps Echo hiding for
                 // 10 s.
-                noiseAt = Time.time + 22f + UnityEngine.Random.Range(0f, 6f);
+                noiseAt = Time.time + EchoTacticsPolicy.NoiseCooldown + UnityEngine.Random.Range(0f, 6f);
                 hideUntil = Time.time + 10f;
                 EnemyMod.Log.LogInfo(string.Format(
                     "Echo used {0} as bait; {1} monster(s) investigating the sound position.",

@@ -11,7 +11,7 @@ public sealed class HeadbuttCycle
     private float prepared, sprinted; private bool hit;
     public HeadbuttCycle(float friendlySeconds) { Reset(friendlySeconds); }
     public void Reset(float friendlySeconds) { Current = Stage.Following; Remaining = Math.Max(0, friendlySeconds); hit = false; prepared = sprinted = 0; }
-    public void Escape(float seconds = 8) { Current = Stage.Fleeing; Remaining = Math.Max(0, seconds); }
+    public void Escape(float seconds = FleeSeconds) { Current = Stage.Fleeing; Remaining = Math.Max(0, seconds); }
     /// <summary>Returns true once when contact is made during a dive.</summary>
     public bool Step(float dt, bool unsuspecting, bool linedUp, bool diveRange, bool contact, bool blocked, bool stunned, bool movementReady = true)
     {
@@ -47,7 +47,7 @@ public sealed class HeadbuttCycle
             if (Remaining <= 0 || blocked) { Current = Stage.Recovering; Remaining = RecoverySeconds; }
             else if (contact && !hit) { hit = true; return true; }
             break;
-        case Stage.Recovering: if (Remaining <= 0) Escape(8); break;
+        case Stage.Recovering: if (Remaining <= 0) Escape(FleeSeconds); break;
         case Stage.Fleeing: if (Remaining <= 0) Reset(25); break;
         }
         return false;

@@ -320,7 +320,7 @@ public sealed class SoloVoiceCapture : MonoBehaviour
         if (clip) Destroy(clip);
         playing.Remove(source);
         // A 500 ms tail keeps room reverb of the reply from being captured as new speech.
-        replyTiming.SuppressFeedback(Environment.TickCount, 500);
+        replyTiming.SuppressFeedback(Environment.TickCount, VoiceReplyTiming.FeedbackTailMilliseconds);
         buffer?.SuppressFeedback(Environment.TickCount);
     }
 

@@ -499,9 +499,9 @@ public sealed class VoiceReplay : MonoBehaviour
         bool ownEnabled = OwnReplayEnabled;
         // The version must match exactly. A missing or different string stops remembering remote
         // speech.
-        string? advertisement = memory.Owner.CustomProperties["Echo.Version"] as string;
+        string? advertisement = memory.Owner.CustomProperties[EchoPeers.Key] as string;
         return VoiceReplayPolicy.CanRemember(
-            ownSource, ownEnabled, advertisement != null && advertisement == "0.11.1",
+            ownSource, ownEnabled, advertisement != null && advertisement == EnemyMod.PluginVersion,
             memory.Owner.CustomProperties[ConsentProperty] as bool?, memory.ConsentOverride);
     }
     private bool IsAudible(AudioSource? source)
@@ -557,7 +557,7 @@ public sealed class VoiceReplay : MonoBehaviour
         playbacks.RemoveAt(index);
         // Every release opens a 500 ms feedback window and suppresses capture, so the tail of the
         // replay is not recorded.
-        replyTiming.SuppressFeedback(Environment.TickCount, 500);
+        replyTiming.SuppressFeedback(Environment.TickCount, VoiceReplyTiming.FeedbackTailMilliseconds);
         SuppressAllCapture(Environment.TickCount);
     }
     private void ReleaseAll()
