@@ -58,7 +58,7 @@ namespace RepoEnemyMod {
 			// Requested velocity is three times the position error plus the leader's velocity,
 			// capped at the lower of Speed and the given limit.
 			var requestedX = errorX * 3.0 + leaderX; var requestedZ = errorZ * 3.0 + leaderZ;
-			Clamp(ref requestedX, ref requestedZ, (float)Math.Min(Speed, speedLimit));
+			Clamp(ref requestedX, ref requestedZ, Math.Min(Speed, speedLimit));
 			// Steers toward the requested velocity plus a small feed-forward term, then caps the
 			// result at 8.
 			var x = (requestedX - velocityX) * 5.0 + requestedX * 0.5; var z = (requestedZ - velocityZ) * 5.0 + requestedZ * 0.5;

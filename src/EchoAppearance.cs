@@ -55,7 +55,7 @@ public sealed class EchoAppearance : MonoBehaviour
     public EchoFlashlight Flashlight { get; private set; }
     public Transform NameAnchor { get; private set; }
     private float healthFraction = 1;
-    public bool HealthGrabVisible => (bool)healthHide && healthHide.gameObject.activeInHierarchy && healthHideLerp <= .001f;
+    public bool HealthGrabVisible => healthHide && healthHide.gameObject.activeInHierarchy && healthHideLerp <= .001f;
     private Vector3 avatarScale = Vector3.one;
     private Color flashColor;
     private float flashUntil;

@@ -36,7 +36,7 @@ internal static class EchoCartApproach
         {
             return false;
         }
-        Vector3 handle = (cart.cartGrabPoint ? cart.cartGrabPoint.position : cart.handlePoint.position);
+        Vector3 handle = cart.cartGrabPoint ? cart.cartGrabPoint.position : cart.handlePoint.position;
         Vector3 direction = handle - bounds.center;
         direction.y = 0f;
         // A handle at or almost over the box center gives no usable direction, so the cart's back
@@ -62,7 +62,7 @@ internal static class EchoCartApproach
         Vector3 capsuleBottom = hit.position + Vector3.up * 0.4f;
         Vector3 capsuleTop = hit.position + Vector3.up * 1.45f;
         // Colliders belonging to the monster itself do not count as blocking the standing spot.
-        bool blocked = Physics.OverlapCapsule(capsuleBottom, capsuleTop, 0.32f, EchoMotor.SolidMask, QueryTriggerInteraction.Ignore).Any((Collider c) => !c.transform.IsChildOf(motor.transform));
+        bool blocked = Physics.OverlapCapsule(capsuleBottom, capsuleTop, 0.32f, EchoMotor.SolidMask, QueryTriggerInteraction.Ignore).Any(c => !c.transform.IsChildOf(motor.transform));
         if (blocked)
         {
             return false;
@@ -92,9 +92,9 @@ internal static class EchoCartApproach
         };
         Vector3 center = bounds.center;
         center.y = goal.y;
-        foreach (int dx in new int[3] { -1, 0, 1 })
+        foreach (int dx in new[] { -1, 0, 1 })
         {
-            foreach (int dz in new int[3] { -1, 0, 1 })
+            foreach (int dz in new[] { -1, 0, 1 })
             {
                 if (dx == 0 && dz == 0)
                 {
@@ -109,10 +109,8 @@ internal static class EchoCartApproach
                 }
             }
         }
-        Func<Vector3, Vector3, bool> directLine = delegate(Vector3 a, Vector3 b)
-        {
-            return !NavMesh.Raycast(a, b, out _, NavMesh.AllAreas) && motor.Clear(a, b, null);
-        };
+        Func<Vector3, Vector3, bool> directLine = (a, b) =>
+            !NavMesh.Raycast(a, b, out _, NavMesh.AllAreas) && motor.Clear(a, b, null);
         float[,] costs = new float[nodes.Count, nodes.Count];
         for (int j = 0; j < nodes.Count; j++)
         {
@@ -120,11 +118,11 @@ internal static class EchoCartApproach
             {
                 // A pair with no clear straight line gets infinite cost, so the solver never links
                 // it directly.
-                costs[j, k] = ((j == k) ? 0f : ((!directLine(nodes[j], nodes[k])) ? float.PositiveInfinity : Vector3.Distance(nodes[j], nodes[k])));
+                costs[j, k] = j == k ? 0f : !directLine(nodes[j], nodes[k]) ? float.PositiveInfinity : Vector3.Distance(nodes[j], nodes[k]);
             }
         }
         int[] order = CartApproachPath.Find(costs);
         // Null when the solver returns no order.
-        return order?.Select((int i) => nodes[i]).ToList();
+        return order?.Select(i => nodes[i]).ToList();
     }
 }

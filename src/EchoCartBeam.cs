@@ -50,7 +50,7 @@ public sealed class EchoCartBeam : MonoBehaviour
 			// The beam copies the look of the player's grab beam; if that prefab or its line is
 			// missing, nothing is drawn and the load is retried next frame.
 			GameObject avatarPrefab = Resources.Load<GameObject>("PlayerAvatar");
-			PhysGrabBeam sourceBeam = (avatarPrefab ? avatarPrefab.GetComponentInChildren<PhysGrabBeam>(true) : null);
+			PhysGrabBeam sourceBeam = avatarPrefab ? avatarPrefab.GetComponentInChildren<PhysGrabBeam>(true) : null;
 			if (!sourceBeam || !sourceBeam.lineRenderer)
 			{
 				return;
@@ -76,7 +76,7 @@ public sealed class EchoCartBeam : MonoBehaviour
 		Vector3 cartGripPoint = brain.CartGripPoint;
 		for (int i = 0; i < 20; i++)
 		{
-			float t = (float)i / 19f;
+			float t = i / 19f;
 			// A slight sine arch, 0.06 high at the middle and zero at both ends.
 			float lift = Mathf.Sin(t * Mathf.PI) * 0.06f;
 			line.SetPosition(i, Vector3.Lerp(position, cartGripPoint, t) + Vector3.up * lift);
@@ -84,7 +84,7 @@ public sealed class EchoCartBeam : MonoBehaviour
 		if (material)
 		{
 			// Scrolling the texture against time makes the beam appear to flow.
-			material.mainTextureOffset = new Vector2((0f - Time.time) * 5f, 0f);
+			material.mainTextureOffset = new Vector2(-Time.time * 5f, 0f);
 		}
 	}
 

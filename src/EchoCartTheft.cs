@@ -512,17 +512,16 @@ namespace RepoEnemyMod
 
         private void ApplyHeldPhysics()
         {
-            var grab = item; var dynamics = body;
             // Overrides are refreshed with a 0.1 s timer only when CartTheftMotion allows, and the
             // body values are then copied straight from the object's fields so this step already
             // uses them.
-            if (CartTheftMotion.CanRefreshOverride(MassTimer(grab), MassValue(grab), 4f))
-                grab.OverrideMass(4f, .1f);
-            if (CartTheftMotion.CanRefreshOverride(DragTimer(grab), DragValue(grab), CartTheftMotion.HeldDrag))
-                grab.OverrideDrag(CartTheftMotion.HeldDrag, .1f);
-            if (CartTheftMotion.CanRefreshOverride(AngularDragTimer(grab), AngularDragValue(grab), .5f))
-                grab.OverrideAngularDrag(.5f, .1f);
-            dynamics.mass = MassValue(grab); dynamics.drag = DragValue(grab); dynamics.angularDrag = AngularDragValue(grab);
+            if (CartTheftMotion.CanRefreshOverride(MassTimer(item), MassValue(item), 4f))
+                item.OverrideMass(4f, .1f);
+            if (CartTheftMotion.CanRefreshOverride(DragTimer(item), DragValue(item), CartTheftMotion.HeldDrag))
+                item.OverrideDrag(CartTheftMotion.HeldDrag, .1f);
+            if (CartTheftMotion.CanRefreshOverride(AngularDragTimer(item), AngularDragValue(item), .5f))
+                item.OverrideAngularDrag(.5f, .1f);
+            body.mass = MassValue(item); body.drag = DragValue(item); body.angularDrag = AngularDragValue(item);
         }
 
         public void Release(string reason = "interrupted or finished")

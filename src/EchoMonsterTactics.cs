@@ -114,7 +114,7 @@ public sealed class EchoMonsterTactics : MonoBehaviour
         {
             scanAt = Time.time + .4f;
             // Every 0.4 s, picks the nearest live threat within 16 m that can currently see Echo.
-            Enemy nearest = Enumerable.Where(EchoEnemyReactions.LiveThreats(),
+            Enemy nearest = EchoEnemyReactions.LiveThreats().Where(
                     e => Vector3.Distance(e.transform.position, transform.position) < 16f
                         && !Hidden(transform.position, e))
                 .OrderBy(e => Vector3.Distance(e.transform.position, transform.position))

@@ -114,7 +114,7 @@ sealed class EchoPlayerMotion
         if (lean) lean.localRotation = SemiFunc.SpringQuaternionGet(leanSpring, Quaternion.Euler(target), dt);
         if (tilt) tilt.localRotation = SemiFunc.SpringQuaternionGet(tiltSpring, Quaternion.Euler(tiltTarget), dt);
         if ((tiltTime -= dt) <= 0) tiltTarget = Vector3.zero;
-        previousLean = target; legSpring.speed = (int)(local.magnitude > .1f ? 10 : 15); legSpring.damping = local.magnitude > .1f ? .7f : .5f;
+        previousLean = target; legSpring.speed = local.magnitude > .1f ? 10 : 15; legSpring.damping = local.magnitude > .1f ? .7f : .5f;
         if (legs) legs.localRotation = SemiFunc.SpringQuaternionGet(legSpring, local.magnitude > .1f ? Quaternion.LookRotation(direction) : Quaternion.identity, dt);
         if (mouth)
         {

@@ -62,7 +62,7 @@ public sealed class EchoRebirth : MonoBehaviour
             if (!NavMesh.SamplePosition(point.transform.position, out var hit, .8f, NavMesh.AllAreas) || Vector3.Distance(hit.position, previous) < 8f
                 || humans.Any(p => Vector3.Distance(p.transform.position, hit.position) < 8f)
                 || Physics.CheckCapsule(hit.position + Vector3.up * .4f, hit.position + Vector3.up * 1.4f, .3f, EchoMotor.SolidMask, QueryTriggerInteraction.Ignore)
-                || humans.Any(p => !Physics.Linecast(p.transform.position + Vector3.up * 1.2f, hit.position + Vector3.up, (int)SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore))) continue;
+                || humans.Any(p => !Physics.Linecast(p.transform.position + Vector3.up * 1.2f, hit.position + Vector3.up, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore))) continue;
             var path = new NavMeshPath();
             // Also needs a complete navmesh path to at least one player.
             if (humans.Any(p => NavMesh.SamplePosition(p.transform.position, out var h, 2f, NavMesh.AllAreas) && NavMesh.CalculatePath(hit.position, h.position, NavMesh.AllAreas, path) && path.status == NavMeshPathStatus.PathComplete))
